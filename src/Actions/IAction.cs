@@ -1,0 +1,10 @@
+namespace ZigbeeIoLib.Actions
+{
+    /// <summary>
+    /// A unit of work run by the action runner.
+    /// </summary>
+    internal interface IAction
+    {
+        void Execute();
+    }
+}

@@ -1,0 +1,9 @@
+namespace ZigbeeIoLib
+{
+public class ISniffer
+{
+    public ISniffer()
+    {
+    }
+}
+}

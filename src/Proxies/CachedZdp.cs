@@ -1,0 +1,213 @@
+namespace ZigbeeIoLib.Proxies
+{
+    using System;
+    using ZigbeeIoLib.Actions;
+    using ZigBee;
+
+    /// <summary>
+    /// Caches used ZDP REQ messages
+    /// </summary>
+    internal class CachedZdp : ICachedZdp, IZdp
+    {
+        /// <summary>
+        /// Milliseconds, measured with actionRunner's elapsed clock; for example, an entry created
+        /// at 10000 is served until 25000 and expires after that.
+        /// </summary>
+        private const long MaxAge = 15000;
+
+        private readonly IActionRunner actionRunner;
+
+        private readonly IZdp zdp;
+
+        /// <summary>
+        /// One entry per request type; a new request with different parameters replaces it.
+        /// </summary>
+        private NwkAddrEntry nwkAddrCache;
+
+        private EventHandler<ZdpAddressResponseCallbackEventArgs> nwkAddrCallback;
+
+        private MatchDescEntry matchDescCache;
+
+        private EventHandler<ZdpMatchDescriptorResponseCallbackEventArgs> matchDescCallback;
+
+        public CachedZdp(IActionRunner actionRunner, IZdp zdp)
+        {
+            this.actionRunner = actionRunner;
+            this.zdp = zdp;
+        }
+
+        private enum EntryState
+        {
+            Incomplete,
+            Alive,
+            Expired,
+        }
+
+        public void MgmtLqiReq(Address destAddress, byte startIndex, EventHandler<MgmtLqiResponseEventArgs> callback)
+        {
+            zdp.MgmtLqiReq(destAddress, startIndex, callback);
+        }
+
+        public void IeeeAddrReq(Address destAddress, ushort nwkAddrOfInterest, EventHandler<ZdpAddressResponseCallbackEventArgs> callback)
+        {
+            zdp.IeeeAddrReq(destAddress, nwkAddrOfInterest, callback);
+        }
+
+        public void NwkAddrReq(Address destAddress, ulong ieeeAddrOfInterest, EventHandler<ZdpAddressResponseCallbackEventArgs> callback)
+        {
+            if (IsValid(nwkAddrCache)
+                && nwkAddrCache.DestAddress == destAddress
+                && nwkAddrCache.IeeeAddrOfInterest == ieeeAddrOfInterest)
+            {
+                if (callback != null)
+                {
+                    // A cache hit calls the callback synchronously, with zdp as the sender.
+                    callback(zdp, nwkAddrCache.EventArgs);
+                }
+
+                return;
+            }
+
+            nwkAddrCache = new NwkAddrEntry()
+            {
+                State = EntryState.Incomplete,
+
+                DestAddress = new Address(destAddress.AddressingMode, destAddress.Target, destAddress.Endpoint),
+                IeeeAddrOfInterest = ieeeAddrOfInterest,
+            };
+
+            // Only one callback can be pending; a second miss before the response arrives
+            // overwrites the first, and that earlier caller is never called back.
+            nwkAddrCallback = callback;
+
+            zdp.NwkAddrReq(destAddress, ieeeAddrOfInterest, NwkAddressRsp);
+        }
+
+        public void MatchDescReq(Address destAddress, ushort nwkAddrOfInterest, ushort profileId, ushort clusterId, EventHandler<ZdpMatchDescriptorResponseCallbackEventArgs> callback)
+        {
+            if (IsValid(matchDescCache)
+                && matchDescCache.DestAddress == destAddress
+                && matchDescCache.NwkAddrOfInterest == nwkAddrOfInterest
+                && matchDescCache.ProfileId == profileId
+                && matchDescCache.ClusterId == clusterId)
+            {
+                if (callback != null)
+                {
+                    callback(zdp, matchDescCache.EventArgs);
+                }
+
+                return;
+            }
+
+            matchDescCache = new MatchDescEntry()
+            {
+                State = EntryState.Incomplete,
+
+                DestAddress = new Address(destAddress.AddressingMode, destAddress.Target, destAddress.Endpoint),
+                NwkAddrOfInterest = nwkAddrOfInterest,
+                ProfileId = profileId,
+                ClusterId = clusterId,
+            };
+
+            matchDescCallback = callback;
+
+            zdp.MatchDescReq(destAddress, nwkAddrOfInterest, profileId, clusterId, MatchDescRsp);
+        }
+
+        public void ClearCache()
+        {
+            nwkAddrCache = null;
+            matchDescCache = null;
+        }
+
+        private void NwkAddressRsp(object sender, ZdpAddressResponseCallbackEventArgs e)
+        {
+            // Failed responses are never cached, so the entry stays Incomplete and the next call
+            // sends the request again.
+            if (e.Errorcode == DongleInterface.ZigBeeZdpCommandErrorcode.Success)
+            {
+                nwkAddrCache.EventArgs = new ZdpAddressResponseCallbackEventArgs(e);
+                nwkAddrCache.State = EntryState.Alive;
+                nwkAddrCache.CreationTime = actionRunner.GetElapsedMilliseconds();
+            }
+
+            if (nwkAddrCallback != null)
+            {
+                nwkAddrCallback(sender, e);
+
+                // Reset only after the call, so a callback that issues a new request has that
+                // request's callback cleared here.
+                nwkAddrCallback = null;
+            }
+        }
+
+        private void MatchDescRsp(object sender, ZdpMatchDescriptorResponseCallbackEventArgs e)
+        {
+            if (e.Errorcode == DongleInterface.ZigBeeZdpCommandErrorcode.Success)
+            {
+                matchDescCache.EventArgs = new ZdpMatchDescriptorResponseCallbackEventArgs(e);
+                matchDescCache.State = EntryState.Alive;
+                matchDescCache.CreationTime = actionRunner.GetElapsedMilliseconds();
+            }
+
+            if (matchDescCallback != null)
+            {
+                matchDescCallback(sender, e);
+
+                matchDescCallback = null;
+            }
+        }
+
+        private bool IsValid(ZdpCacheEntry entry)
+        {
+            if (entry == null)
+            {
+                return false;
+            }
+
+            if (entry.State != EntryState.Alive)
+            {
+                return false;
+            }
+
+            // Expiry is checked only on lookup; an expired entry stays stored until it is replaced
+            // or ClearCache is called.
+            if (actionRunner.GetElapsedMilliseconds() - entry.CreationTime > MaxAge)
+            {
+                entry.State = EntryState.Expired;
+                return false;
+            }
+
+            return true;
+        }
+
+        private class ZdpCacheEntry
+        {
+            public long CreationTime { get; set; }
+
+            public EntryState State { get; set; }
+        }
+
+        private class NwkAddrEntry : ZdpCacheEntry
+        {
+            public Address DestAddress { get; set; }
+
+            public ulong IeeeAddrOfInterest { get; set; }
+
+            public ZdpAddressResponseCallbackEventArgs EventArgs { get; set; }
+        }
+
+        private class MatchDescEntry : ZdpCacheEntry
+        {
+            public Address DestAddress { get; set; }
+
+            public ushort NwkAddrOfInterest { get; set; }
+
+            public ushort ProfileId { get; set; }
+
+            public ushort ClusterId { get; set; }
+
+            public ZdpMatchDescriptorResponseCallbackEventArgs EventArgs { get; set; }
+        }
+    }
+}
