@@ -6,6 +6,11 @@ namespace ZigbeeIoLib
     {
         public List<ushort> groupIdList;
 
+        public GroupIdCreatedEventArgs(Error error)
+            :this(new List<ushort>(), error)
+        {
+        }
+
         public GroupIdCreatedEventArgs(List<ushort> groupIdList, Error error)
             :base(error)
         {

@@ -7,6 +7,7 @@ namespace ZigbeeIoLib
     /// </summary>
     public enum ControlZoneKind
     {
+        Undefined,
         MultiwayControlZone,
         OccupancyControlZone
     }

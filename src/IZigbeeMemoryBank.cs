@@ -10,7 +10,8 @@ namespace ZigbeeIoLib
         ERR_OK = 0,      /* Success */
         ERR_BUSY,        /* Try a again later */
         ERR_FAILED,      /* Please retry */
-        ERR_TIMEOUT      /* Command did not receive response in time */
+        ERR_TIMEOUT,     /* Command did not receive response in time */
+        ERR_BAD_STATE
     };
 
 	public interface IZigbeeMemoryBank

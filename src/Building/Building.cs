@@ -1,8 +1,7 @@
 namespace ZigbeeIoLib.Building
 {
     using System;
-    using Philips.Platform.Trace.Interface;
-    using ZigbeeIoLib.Operations;
+    using Operations;
 
     /// <summary>
     /// Used to scan areas, start networks and link or reset zigbee devices

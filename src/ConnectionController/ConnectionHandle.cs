@@ -2,7 +2,7 @@ namespace ZigbeeIoLib.ConnectionController
 {
     using System.Collections.Generic;
 
-    using ZigbeeIoLib.Proxies;
+    using Proxies;
 
     /// <summary>
     /// Pairs a node with the dongle that serves it and holds the named stopwatches for this

@@ -24,12 +24,12 @@ namespace ZigbeeIoLib.DeviceProperties
         {
             // The same handler is passed as the failure path, so subscribers get one event either
             // way.
-            CallSafeOperationStart(() => devicePropertiesOperations.StartGetVersionNumberOperation(OnVersionNumberReceived), OnVersionNumberReceived);
+            CallSafeOperationStart<StringEventArgs>(() => devicePropertiesOperations.StartGetVersionNumberOperation(OnVersionNumberReceived), OnVersionNumberReceived);
         }
 
         public void ResetToFactoryNew()
         {
-            CallSafeOperationStart(() => devicePropertiesOperations.StartResetToFactoryNewOperation(OnResetToFactoryNewCommandProcessed), OnResetToFactoryNewCommandProcessed);
+            CallSafeOperationStart<StringEventArgs>(() => devicePropertiesOperations.StartResetToFactoryNewOperation(OnResetToFactoryNewCommandProcessed), OnResetToFactoryNewCommandProcessed);
         }
 
         public bool CheckFirmwareUpdateRequired()

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using ZigbeeIoLib.Discover.Commands;
 using ZigbeeIoLib.Operations;
 
 namespace ZigbeeIoLib.Discover
@@ -43,31 +42,31 @@ namespace ZigbeeIoLib.Discover
         {
             // The wrapper is given twice so a start failure is reported through the same event as
             // a normal result.
-            CallSafeOperationStart(() => discoverOperations.StartIdentifyOperation(extendedPanId, groupId,
+            CallSafeOperationStart<ResultEventArgs>(() => discoverOperations.StartIdentifyOperation(extendedPanId, groupId,
                 identifyTimeout, OnIdentified), OnIdentified);
         }
 
         public void Identify(ulong extendedPanId, ushort? groupId, IEnumerable<ControlAreaNode> dispatchList, ushort? identifyPeriod)
         {
-            CallSafeOperationStart(() => discoverOperations.StartIdentifyOperation(extendedPanId, groupId,
+            CallSafeOperationStart<ResultEventArgs>(() => discoverOperations.StartIdentifyOperation(extendedPanId, groupId,
                 dispatchList, identifyPeriod, OnIdentified), OnIdentified);
         }
 
         public void Identify(ZigBeeNode target, ushort? identifyTimeout)
         {
-            CallSafeOperationStart(() => discoverOperations.StartIdentifyOperation(target,
+            CallSafeOperationStart<ResultEventArgs>(() => discoverOperations.StartIdentifyOperation(target,
                 identifyTimeout, OnIdentified), OnIdentified);
         }
 
         public void QueryNetwork(ulong extendedPanId)
         {
-            CallSafeOperationStart(() => discoverOperations.StartQueryNetworkOperation(extendedPanId,
+            CallSafeOperationStart<ZigbeeNodeListEventArgs>(() => discoverOperations.StartQueryNetworkOperation(extendedPanId,
                 OnNetworkQueried), OnNetworkQueried);
         }
 
         public void QueryControlArea(ulong extendedPanId, ControlAreaProfile profile, uint capabilities)
         {
-            CallSafeOperationStart(() => discoverOperations.StartQueryControlAreaOperation(extendedPanId,
+            CallSafeOperationStart<ControlAreaQueriedEventArgs>(() => discoverOperations.StartQueryControlAreaOperation(extendedPanId,
                 profile, capabilities, OnControlAreaQueried), OnControlAreaQueried);
         }
 

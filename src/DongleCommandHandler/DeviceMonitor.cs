@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
-using Zentevik.FlexUnit;
+using Philips.FlexUnit;
 using ZigbeeIoLib.Actions;
 
 namespace ZigbeeIoLib.DongleCommandHandler

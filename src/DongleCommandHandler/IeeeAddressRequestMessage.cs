@@ -39,7 +39,7 @@ namespace ZigbeeIoLib.DongleCommandHandler
 					this.errorResult = (Error)byte.Parse(cmd.Arguments[2]);
 					// A success without both addresses counts as failed, so callers never read
 					// zero addresses as valid.
-					if (this.errorResult == Error.ERR_SUCCESS)
+					if (this.errorResult == Error.ERR_OK)
 					{
 						if (cmd.Arguments.Count > 4) {
 							// The address arrives as hex with a two-character prefix, which is cut

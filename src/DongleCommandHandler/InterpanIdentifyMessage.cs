@@ -35,7 +35,7 @@ namespace ZigbeeIoLib.DongleCommandHandler
 					this.command = AbstractDeviceMonitor.MakeCopyOfCommand(cmd);
 					this.errorResult = (Error)byte.Parse(cmd.Arguments[2]);
 					// A success reply with extra arguments is treated as failed.
-					if (this.errorResult == Error.ERR_SUCCESS && cmd.Arguments.Count > 3)
+					if (this.errorResult == Error.ERR_OK && cmd.Arguments.Count > 3)
 					{
 						this.errorResult = Error.ERR_FAILED;
 					}

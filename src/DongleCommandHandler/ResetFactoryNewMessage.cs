@@ -1,4 +1,4 @@
-using Zentevik.FlexUnit;
+using Philips.FlexUnit;
 namespace ZigbeeIoLib.DongleCommandHandler
 {
     /// <summary>Representation of a ResetFactoryNew response from the ZigBee dongle.</summary>

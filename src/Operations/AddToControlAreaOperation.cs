@@ -105,7 +105,7 @@ namespace ZigbeeIoLib.Operations
             switch (state)
             {
                 case State.ResolveNetworkAddress:
-                    if (e.Errorcode == ZDP_Status.ZDP_SUCCESS)
+                    if (e.Errorcode == Error.ERR_OK)
                     {
                         deviceNetworkAddress = e.NetworkAddressRemoteDevice;
                         // Asks the device itself which of its endpoints matches the given profile
@@ -132,7 +132,7 @@ namespace ZigbeeIoLib.Operations
                 case State.FindEndpoint:
                     // An empty match list counts as failure; when several endpoints match, only
                     // the first is used.
-                    if (e.Errorcode == ZDP_Status.ZDP_SUCCESS && e.MatchList.Count >= 1)
+                    if (e.Errorcode == Error.ERR_OK && e.MatchList.Count >= 1)
                     {
                         targetCommissioningEndpoint = e.MatchList[0];
                         WriteControlAreaConfigurationAttributes();
@@ -156,7 +156,7 @@ namespace ZigbeeIoLib.Operations
                 case State.SendRestartDevice:
                     // Only a failed send ends the operation here; success still waits for the
                     // device's reply command or the timeout.
-                    if (e.zclStatus != ZCL_Status.SUCCESS)
+                    if (e.zclStatus != ZclStatus.Success)
                     {
                         ConcludeOperation(OperationEventType.OperationFailed);
                     }

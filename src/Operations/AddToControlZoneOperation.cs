@@ -5,9 +5,7 @@ using ZigBee.Zcl;
 using ZigBee.Zcl.AreaAssignmentCluster;
 using ZigBee.Zcl.CommissioningCluster;
 using ZigBee.Zcl.Foundation;
-using ZigBee.Zcl.GenericVenueCluster;
 using ZigBee.Zcl.MonitorConfigurationCluster;
-using ZigBee.Zdp;
 using ZigbeeIoLib.ConnectionController;
 using ZigbeeIoLib.Proxies;
 

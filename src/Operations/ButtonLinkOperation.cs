@@ -239,7 +239,7 @@ namespace ZigbeeIoLib.Operations
             // response.
             if(state == State.WriteControlAreaAttributes || state == State.SendRestartDevice)
             {
-                if (e.zclStatus != ZclStatus.SUCCESS)
+                if (e.zclStatus != ZclStatus.Success)
                 {
                     deviceButtonLinkedCallback(this, new DeviceButtonLinkedEventArgs(0, false, Error.ERR_FAILED));
                     evaluateStartStopButtonLink();

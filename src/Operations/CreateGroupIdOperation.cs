@@ -9,6 +9,7 @@ namespace ZigbeeIoLib.Operations
     using ZigBee;
     using ZigBee.Zcl;
     using ZigBee.Zcl.GroupsCluster;
+    using GroupsCluster = ZigBee.Zcl.GroupsCluster;
 
     /// <summary>
     /// Picks up to MAX_GROUP_ID_COUNT random group ids and drops every one that some router or
@@ -157,7 +158,7 @@ namespace ZigbeeIoLib.Operations
             switch (this.state)
             {
                 case State.TryNewGroupIds:
-                    var groupMembershipResponse = e.zclCommand.As<GroupsCluster.GetGroupMembershipResponse>();
+                    var groupMembershipResponse = ZclCommand.As<GroupsCluster.GetGroupMembershipResponse>(e.zclCommand);
                     // Responses to an older broadcast carry a stale sequence number and are
                     // ignored, so a late reply cannot remove ids from a later round.
                     if (groupMembershipResponse != null && e.zclCommand.SequenceNumber == sequenceNumber)

@@ -3,6 +3,8 @@ using System.Linq;
 using ZigBee;
 using ZigBee.Zcl;
 using ZigBee.Zcl.Foundation;
+using ControlAreaInformationCluster = ZigBee.Zcl.ControlAreaInformationCluster;
+using BasicCluster = ZigBee.Zcl.BasicCluster;
 using ZigbeeIoLib.Actions;
 using ZigbeeIoLib.ConnectionController;
 using ZigbeeIoLib.DongleCommandHandler;

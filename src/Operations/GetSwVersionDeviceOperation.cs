@@ -110,7 +110,7 @@ namespace ZigbeeIoLib.Operations
                 networkAddressTargetEndpoint = e.NetworkAddressRemoteDevice;
                 // Asks the node itself which endpoint serves the Basic cluster under profile
                 // 0xC05F.
-                this.MatchDescReq(Address.Short(networkAddressTargetEndpoint), networkAddressTargetEndpoint, 0xC05F, BasicCluster.ClusterId);
+                this.MatchDescReq(Address.Short(networkAddressTargetEndpoint), networkAddressTargetEndpoint, 0xC05F, (ushort)ZclClusterId.Basic);
                 state = State.FindEndpoint;
             }
             else
@@ -144,7 +144,7 @@ namespace ZigbeeIoLib.Operations
         void ZclResultCallback(object sender, ZclResultCallbackEventArgs e)
         {
             // Discard the delegate if we are not waiting for it.
-            if (state == State.GetSwVersion && e.zclStatus != Status.Success)
+            if (state == State.GetSwVersion && e.zclStatus != ZclStatus.Success)
             {
                 ConcludeOperation(OperationEventType.OperationFailed);
             }
@@ -159,7 +159,7 @@ namespace ZigbeeIoLib.Operations
 
             // Converted before the sequence check; responses to other requests are dropped by that
             // check.
-            ReadAttributesResponse readAttributesResponse = e.zclCommand.As<ReadAttributesResponse>();
+            ReadAttributesResponse readAttributesResponse = ZclCommand.As<ReadAttributesResponse>(e.zclCommand);
             if (!((getSwVersionCallback != null) && (e.zclCommand.SequenceNumber == sequenceNumber)))
             {
                 return;
@@ -205,7 +205,7 @@ namespace ZigbeeIoLib.Operations
             }
             else
             {
-                error = ZigbeeIoLib.Error.ERR_TIMEOUT;
+                error = Error.ERR_TIMEOUT;
                 ConcludeOperation(OperationEventType.OperationFailed);
             }
         }

@@ -1,9 +1,9 @@
 namespace ZigbeeIoLib.Operations
 {
     using System;
-    using ZigbeeIoLib.ConnectionController;
-    using ZigbeeIoLib.Actions;
-    using ZigbeeIoLib.Proxies;
+    using ConnectionController;
+    using Actions;
+    using Proxies;
     using ZigBee;
     using ZigBee.Zcl;
     using ZigBee.Zcl.CommissioningCluster;
@@ -91,7 +91,7 @@ namespace ZigbeeIoLib.Operations
         {
             if (state == State.LinkDevice)
             {
-                if (e.Errorcode == DongleInterface.ZigBeeCommissioningErrorcode.Success)
+                if (e.Errorcode == Error.ERR_OK)
                 {
                     this.deviceNetworkAddress = e.networkAddress;
 
@@ -118,7 +118,7 @@ namespace ZigbeeIoLib.Operations
             {
                 // A success that returns an empty match list is treated as a failure, because
                 // there is no endpoint to write to.
-                if ((e.Errorcode == DongleInterface.ZigBeeZdpCommandErrorcode.Success) && (e.MatchList.Count >= 1))
+                if ((e.Errorcode == Error.ERR_OK) && (e.MatchList.Count >= 1))
                 {
                     this.commissioningEndpoint = e.MatchList[0];
 

@@ -122,7 +122,7 @@ namespace ZigbeeIoLib.Operations
 
         private void WakeUpCallback(object sender, ZclResultCallbackEventArgs e)
         {
-            if (e.zclStatus == ZclStatusCode.ZCL_STATUS_SUCCESS)
+            if (e.zclStatus == ZclStatus.Success)
             {
                 // Success is reported only after ConnectedTimeout (1000 ms), giving the woken
                 // devices time to respond before queries start.

@@ -118,7 +118,7 @@ namespace ZigbeeIoLib.Operations
                 // A response arriving in any other state, for example after a conclusion, is
                 // ignored.
                 case State.ResolveNetworkAddress:
-                    if (e.Errorcode == Errorcode.OK)
+                    if (e.Errorcode == Error.ERR_OK)
                     {
                         this.deviceNetworkAddress = e.NetworkAddressRemoteDevice;
                         // Asks the device itself which of its endpoints supports cluster 0x0015
@@ -139,7 +139,7 @@ namespace ZigbeeIoLib.Operations
             switch (this.state)
             {
                 case State.FindEndpoint:
-                    if (e.Errorcode == Errorcode.OK && e.MatchList.Count >= 1)
+                    if (e.Errorcode == Error.ERR_OK && e.MatchList.Count >= 1)
                     {
                         // Only the first matching endpoint is used.
                         this.targetCommissioningEndpoint = e.MatchList[0];
@@ -175,7 +175,7 @@ namespace ZigbeeIoLib.Operations
             switch (this.state)
             {
                 case State.ReadAttribute:
-                    var readAttributesResponse = e.zclCommand.As<ReadAttributesResponse>();
+                    var readAttributesResponse = ZclCommand.As<ReadAttributesResponse>(e.zclCommand);
                     // Responses to an earlier read, including the one before a retry, are rejected
                     // by sequence number.
                     if (readAttributesResponse != null && e.zclCommand.SequenceNumber == sequenceNumber)

@@ -92,7 +92,7 @@ namespace ZigbeeIoLib.Operations
             if (state == State.QueryDeviceList ||
                 state == State.GetQueryDeviceInfo)
             {
-                if (e.zclStatus != ZclStatus.ZSUCCESS)
+                if (e.zclStatus != ZclStatus.Success)
                 {
                     ConcludeOperation(OperationEventType.OperationFailed);
                 }

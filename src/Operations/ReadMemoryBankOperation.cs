@@ -3,6 +3,7 @@ using ZigbeeIoLib.Actions;
 using ZigbeeIoLib.ConnectionController;
 using ZigbeeIoLib.Proxies;
 using ZigBee;
+using ZigBee.Zcl;
 
 using ZigBeeTunnelCluster = ZigBee.Zcl.TunnelCluster;
 
@@ -189,7 +190,7 @@ namespace ZigbeeIoLib.Operations
         private void ZclResultCallback(object sender, ZclResultCallbackEventArgs e)
         {
             // A send failure ends the operation even while a retry is still available.
-            if (e.zclStatus != ZclStatus.ZSUCCESS)
+            if (e.zclStatus != ZclStatus.Success)
             {
                 ConcludeOperation(OperationEventType.OperationFailed);
             }

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Threading;
-using ZigbeeIoLib.Context;
 using ZigbeeIoLib.ConnectionController;
 using ZigbeeIoLib.Proxies;
 using ZigBee;
@@ -92,7 +91,7 @@ namespace ZigbeeIoLib.Operations
         {
             if (state == State.ResolveNetworkAddress)
             {
-                if (e.Errorcode == ZdpResult.SUCCESS) {
+                if (e.Errorcode == Error.ERR_OK) {
                     // We should get a match descriptor request next 
                     ushort networkAddress = e.NetworkAddressRemoteDevice;
                     // Finds the endpoint that supports the Identify cluster (0x0003) in profile
@@ -110,7 +109,7 @@ namespace ZigbeeIoLib.Operations
         {
             if (state == State.FindEndpoint)
             {
-                if (e.Errorcode == ZdpResult.SUCCESS && e.MatchList.Count >= 1)
+                if (e.Errorcode == Error.ERR_OK && e.MatchList.Count >= 1)
                 {
                     // Only the first matching endpoint is identified.
                     ZigBee.Address identifyAddress = ZigBee.Address.Short(e.NwkAddressOfInterest, e.MatchList[0]);
@@ -132,7 +131,7 @@ namespace ZigbeeIoLib.Operations
         {
             // Failures matter only for group or broadcast sends; unicast results are ignored and
             // progress relies on the timer.
-            if (state == State.ZclIdentifying && e.zclStatus != ZclStatus.SUCCESS)
+            if (state == State.ZclIdentifying && e.zclStatus != ZclStatus.Success)
             {
                 ConcludeOperation(OperationEventType.OperationFailed);
             }

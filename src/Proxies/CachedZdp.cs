@@ -1,7 +1,7 @@
 namespace ZigbeeIoLib.Proxies
 {
     using System;
-    using ZigbeeIoLib.Actions;
+    using Actions;
     using ZigBee;
 
     /// <summary>
@@ -124,7 +124,7 @@ namespace ZigbeeIoLib.Proxies
         {
             // Failed responses are never cached, so the entry stays Incomplete and the next call
             // sends the request again.
-            if (e.Errorcode == DongleInterface.ZigBeeZdpCommandErrorcode.Success)
+            if (e.Errorcode == Error.ERR_OK)
             {
                 nwkAddrCache.EventArgs = new ZdpAddressResponseCallbackEventArgs(e);
                 nwkAddrCache.State = EntryState.Alive;
@@ -143,7 +143,7 @@ namespace ZigbeeIoLib.Proxies
 
         private void MatchDescRsp(object sender, ZdpMatchDescriptorResponseCallbackEventArgs e)
         {
-            if (e.Errorcode == DongleInterface.ZigBeeZdpCommandErrorcode.Success)
+            if (e.Errorcode == Error.ERR_OK)
             {
                 matchDescCache.EventArgs = new ZdpMatchDescriptorResponseCallbackEventArgs(e);
                 matchDescCache.State = EntryState.Alive;

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using ZdpNamespace = ZigBee.Device;
 
 namespace ZigbeeIoLib.Proxies
 {
