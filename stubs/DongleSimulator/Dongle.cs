@@ -29,6 +29,7 @@ namespace DongleSimulator
             Reset(network);
             Handle("Upload", "GetVersionNumber", GetVersionNumber);
             Handle("Upload", "RestoreToFactoryNew", RestoreToFactoryNew);
+            RegisterNetwork();
         }
 
         public Network Network { get; private set; }
