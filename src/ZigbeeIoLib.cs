@@ -341,6 +341,8 @@ namespace ZigbeeIoLib
             {
                 try
                 {
+                    // Exited can come before the last output lines are handled; this waits for them.
+                    updateDongleProcess.WaitForExit();
                     updateDongleProcess.Close();
                     File.Delete(updateDongleProcess.StartInfo.FileName);
                 }

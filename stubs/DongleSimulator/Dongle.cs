@@ -53,6 +53,7 @@ namespace DongleSimulator
                 Version = network.Version;
                 FactoryNew = true;
                 Pan = 0;
+                BootLoader = false;
                 Requests.Clear();
             }
         }
@@ -131,11 +132,12 @@ namespace DongleSimulator
 
         /// <summary>
         /// Acknowledges a request line "[C,F,REQ,&lt;s&gt;,...]" and hands it to its handler; a
-        /// request nobody handles is acknowledged with -1 and gets no reply.
+        /// request nobody handles is acknowledged with -1 and gets no reply. In the boot loader
+        /// only boot loader requests are answered.
         /// </summary>
         void Dispatch(Command request)
         {
-            if (request.Arguments.Count < 2 || request.Arguments[0] != "REQ")
+            if (request.Arguments.Count < 2 || request.Arguments[0] != "REQ" || (BootLoader && request.Component != "Boot"))
             {
                 return;
             }
