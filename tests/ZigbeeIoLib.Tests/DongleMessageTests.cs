@@ -1,0 +1,126 @@
+using System;
+using System.IO;
+using System.Text;
+using System.Threading;
+using DongleSimulator;
+using Philips.FlexUnit;
+using Xunit;
+using ZigbeeIoLib.Actions;
+using ZigbeeIoLib.DongleCommandHandler;
+
+namespace ZigbeeIoLib.Tests
+{
+    /// <summary>
+    /// The rules the jobs rest on, without a dongle: dispatch of received lines, the acknowledge
+    /// and the reply parsers. In the dongle collection, as the parsers share the library's
+    /// last-sent sequence numbers.
+    /// </summary>
+    [Collection("Dongle")]
+    public class DongleMessageTests
+    {
+        static DeviceMessage Parse(DeviceMessageCommandParser parser, string line)
+        {
+            return parser(DateTime.Now, Command.Parse(line));
+        }
+
+        [Fact]
+        public void AReceivedLineReachesTheParserAndSubscriberOfItsPrefixOnce()
+        {
+            using (var pty = new PtyPair())
+            {
+                var port = new Philips.FlexUnit.Ports.SerialPort("test", pty.HostPort, 115200);
+                port.Open();
+                var monitor = new DeviceMonitor(new ActionRunner());
+                int parsed = 0;
+                int received = 0;
+                var done = new ManualResetEvent(false);
+                monitor.Register(ScanAreaMessage.Type, (time, command) =>
+                {
+                    Interlocked.Increment(ref parsed);
+                    return ScanAreaMessage.Parse(time, command);
+                });
+                monitor.Subscribe(ScanAreaMessage.Type, message =>
+                {
+                    Interlocked.Increment(ref received);
+                    done.Set();
+                });
+                monitor.Start(port);
+                ScanAreaMessage.SendMessage(5, 5);
+
+                using (var dongle = new FileStream(pty.DonglePort, FileMode.Open, FileAccess.Write, FileShare.ReadWrite, 1))
+                {
+                    byte[] lines = Encoding.ASCII.GetBytes("[Commissioning,ScanData,RSP,5,0,0]\r[Commissioning,ScanArea,RSP,5,0,3]\r");
+                    dongle.Write(lines, 0, lines.Length);
+                }
+
+                Assert.True(done.WaitOne(5000));
+                Thread.Sleep(300);
+                monitor.Stop();
+                port.RealSerialPort.Close();
+                Assert.Equal(1, parsed);
+                Assert.Equal(1, received);
+            }
+        }
+
+        [Fact]
+        public void AnAcknowledgeCarriesReturnValueAndSequenceNumber()
+        {
+            var ack = (AcknowledgeMessage)Parse(AcknowledgeMessage.Parse, "[Zcl,Send,-1,9,extra]");
+            Assert.Equal(-1, ack.ReturnValue);
+            Assert.Equal(9, ack.SequenceNumber);
+            Assert.Equal(new[] { "extra" }, ack.Arguments);
+
+            Assert.Null(Parse(AcknowledgeMessage.Parse, "[Zcl,Send,RSP,9,0]"));
+            Assert.Null(Parse(AcknowledgeMessage.Parse, "[Zcl,Send,0]"));
+        }
+
+        [Fact]
+        public void TheVersionReplyNeedsItsVersionAndSequenceNumber()
+        {
+            GetVersionNumberMessage.SendMessage(4);
+
+            var good = (GetVersionNumberMessage)Parse(GetVersionNumberMessage.Parse, "[Upload,GetVersionNumber,RSP,4,0,4.1.3]");
+            var shortReply = (GetVersionNumberMessage)Parse(GetVersionNumberMessage.Parse, "[Upload,GetVersionNumber,RSP,4,0]");
+            var stale = (GetVersionNumberMessage)Parse(GetVersionNumberMessage.Parse, "[Upload,GetVersionNumber,RSP,3,0,9.9.9]");
+
+            Assert.Equal(Error.ERR_OK, good.ErrorResult);
+            Assert.Equal("4.1.3", good.Version);
+            Assert.Equal(Error.ERR_FAILED, shortReply.ErrorResult);
+            Assert.Null(stale.Version);
+        }
+
+        [Fact]
+        public void TheNetworkAddressReplyNeedsBothAddressesAndItsSequenceNumber()
+        {
+            NwkAddressRequestMessage.SendMessage(8, 0x0017880100000101, ZigBee.Address.Broadcast(ZigBee.BroadcastMode.RxOnWhenIdle));
+
+            var good = (NwkAddressRequestMessage)Parse(NwkAddressRequestMessage.Parse, "[Zdp,NwkAddrReq,RSP,8,0,0x0017880100000101,4097]");
+            var shortReply = (NwkAddressRequestMessage)Parse(NwkAddressRequestMessage.Parse, "[Zdp,NwkAddrReq,RSP,8,0,0x0017880100000101]");
+            var stale = (NwkAddressRequestMessage)Parse(NwkAddressRequestMessage.Parse, "[Zdp,NwkAddrReq,RSP,7,0,0x0017880100000101,4097]");
+
+            Assert.Equal(0x0017880100000101UL, good.IeeeAddress);
+            Assert.Equal(4097, good.NetworkAddress);
+            Assert.Equal(Error.ERR_FAILED, shortReply.ErrorResult);
+            Assert.Equal(0, stale.NetworkAddress);
+        }
+
+        [Fact]
+        public void TheNeighbourTableReplyGivesItsEntriesWithTheirDeviceTypes()
+        {
+            MgmtLqiMessage.SendMessage(2, 0, ZigBee.Address.Short(0));
+
+            var page = (MgmtLqiMessage)Parse(MgmtLqiMessage.Parse, "[Zdp,MgmtLqi,RSP,2,0,5,0,2,"
+                + "0x00178801CAFE0001,0x0017880100000101,4097,37,0,1,200,"
+                + "0x00178801CAFE0001,0xFFFFFFFFFFFFFFFF,4100,18,0,2,150]");
+            var empty = (MgmtLqiMessage)Parse(MgmtLqiMessage.Parse, "[Zdp,MgmtLqi,RSP,2,0,0,0,0]");
+
+            Assert.Equal(Error.ERR_OK, page.ErrorResult);
+            Assert.Equal(2, page.NeighborTableFragment.Count);
+            Assert.Equal(ZigBeeNode.DeviceType.DEVICETYPE_ROUTER, page.NeighborTableFragment[0].Devicetype);
+            Assert.Equal(0x0017880100000101UL, page.NeighborTableFragment[0].IeeeAddress);
+            Assert.Equal(ZigBeeNode.DeviceType.DEVICETYPE_ENDDEVICE, page.NeighborTableFragment[1].Devicetype);
+            Assert.Equal(4100, page.NeighborTableFragment[1].NetworkAddress);
+            Assert.Equal(Error.ERR_FAILED, empty.ErrorResult);
+        }
+    }
+}
