@@ -54,12 +54,16 @@ namespace Philips.FlexUnit
             }
         }
 
+        /// <summary>
+        /// Unregisters a port and stops its reader, before its owner closes it.
+        /// </summary>
         public static void RemovePort(Port port)
         {
             lock (sync)
             {
                 ports.Remove(port);
             }
+            (port as Ports.SerialPort)?.StopReading();
         }
 
         /// <summary>
