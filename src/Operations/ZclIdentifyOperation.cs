@@ -60,6 +60,7 @@ namespace ZigbeeIoLib.Operations
             // identification.
             if (identifyAddress.AddressingMode == AddressingMode.Group && identifyAddress.Target == 0)
             {
+                state = State.ZclIdentifying;
                 StartUnicastDispatches();
             }
             else
