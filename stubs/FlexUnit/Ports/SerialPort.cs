@@ -15,6 +15,7 @@ namespace Philips.FlexUnit.Ports
     public class SerialPort : Port
     {
         private const int ReadTimeoutMs = 100;
+        private const int PollMs = 2;
 
         public SerialPort(string name, string portName, int baudRate)
             : base(name)
@@ -79,6 +80,14 @@ namespace Philips.FlexUnit.Ports
                     if (!RealSerialPort.IsOpen)
                     {
                         return;
+                    }
+                    // A read waits on the port's file descriptor by number; when the owner closes
+                    // the port meanwhile, the number may already be another file's (the next
+                    // port's), whose input the read would take. So read only what has arrived.
+                    if (RealSerialPort.BytesToRead == 0)
+                    {
+                        Thread.Sleep(PollMs);
+                        continue;
                     }
                     count = RealSerialPort.Read(buffer, 0, buffer.Length);
                 }
