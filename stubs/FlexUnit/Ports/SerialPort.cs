@@ -80,6 +80,13 @@ namespace Philips.FlexUnit.Ports
                     {
                         return;
                     }
+                    // Reads only what has arrived: a read waiting in the port would go on after the
+                    // owner closes the port, on a descriptor that may already belong to another file.
+                    if (RealSerialPort.BytesToRead == 0)
+                    {
+                        Thread.Sleep(5);
+                        continue;
+                    }
                     count = RealSerialPort.Read(buffer, 0, buffer.Length);
                 }
                 catch (TimeoutException)
