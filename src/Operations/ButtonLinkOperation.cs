@@ -74,12 +74,11 @@ namespace ZigbeeIoLib.Operations
             // Unsubscribed again in OnCleanup.
             ConnectionHandle.Dongle.Zcl.ZclCommandReceived += HandleZclCommandReceived;
 
-            if(startButtonLink)
+            if(startButtonLink && !linkPeriodExpired)
             {
                 StartButtonLink();
 
-                linkPeriodExpired = false;
-                Timer.Start(ButtonLinkPeriodTimerElapsed, (int)linkPeriod);
+                Timer.Start(ButtonLinkPeriodTimerElapsed, (int)Math.Min(linkPeriod * 1000UL, int.MaxValue));
                 state = State.StartButtonLinkDevice;
             }
             else
