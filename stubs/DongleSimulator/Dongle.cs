@@ -189,19 +189,26 @@ namespace DongleSimulator
         /// <summary>Runs an action later, holding the same lock as request handling.</summary>
         protected void After(int milliseconds, Action action)
         {
+            Timer timer = null;
+            timer = new Timer(_ =>
+            {
+                lock (timers)
+                {
+                    timers.Remove(timer);
+                }
+                lock (this)
+                {
+                    if (running)
+                    {
+                        action();
+                    }
+                }
+            });
             lock (timers)
             {
-                timers.Add(new Timer(_ =>
-                {
-                    lock (this)
-                    {
-                        if (running)
-                        {
-                            action();
-                        }
-                    }
-                }, null, milliseconds, Timeout.Infinite));
+                timers.Add(timer);
             }
+            timer.Change(milliseconds, Timeout.Infinite);
         }
 
         protected static string Hex(ulong value)
