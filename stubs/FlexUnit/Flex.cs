@@ -54,12 +54,16 @@ namespace Philips.FlexUnit
             }
         }
 
+        /// <summary>
+        /// Unregisters a port and stops its reading, before its owner closes it.
+        /// </summary>
         public static void RemovePort(Port port)
         {
             lock (sync)
             {
                 ports.Remove(port);
             }
+            port.StopReading();
         }
 
         /// <summary>

@@ -27,6 +27,13 @@ namespace Philips.FlexUnit
         internal abstract void Write(string text);
 
         /// <summary>
+        /// Stops reading lines; the port is not used afterwards.
+        /// </summary>
+        internal virtual void StopReading()
+        {
+        }
+
+        /// <summary>
         /// Records a received command, then hands it to every handler.
         /// </summary>
         internal void Receive(Command command)

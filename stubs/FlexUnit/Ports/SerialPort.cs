@@ -16,6 +16,9 @@ namespace Philips.FlexUnit.Ports
     {
         private const int ReadTimeoutMs = 100;
 
+        private Thread reader;
+        private volatile bool stopped;
+
         public SerialPort(string name, string portName, int baudRate)
             : base(name)
         {
@@ -44,12 +47,25 @@ namespace Philips.FlexUnit.Ports
             {
                 throw new IOException("Cannot open " + RealSerialPort.PortName + ": " + e.Message, e);
             }
-            var reader = new Thread(ReadLines)
+            reader = new Thread(ReadLines)
             {
                 IsBackground = true,
                 Name = "FlexUnit reader " + Name
             };
             reader.Start();
+        }
+
+        /// <summary>
+        /// Waits for the reader to end: a read still pending when the owner closes the port
+        /// would take its bytes from whatever file next gets the same descriptor.
+        /// </summary>
+        internal override void StopReading()
+        {
+            stopped = true;
+            if (reader != null && reader != Thread.CurrentThread)
+            {
+                reader.Join();
+            }
         }
 
         internal override void Write(string text)
@@ -76,7 +92,7 @@ namespace Philips.FlexUnit.Ports
                 int count;
                 try
                 {
-                    if (!RealSerialPort.IsOpen)
+                    if (stopped || !RealSerialPort.IsOpen)
                     {
                         return;
                     }
