@@ -63,7 +63,7 @@ namespace DongleSimulator
         }
 
         /// <summary>A node is in the groups of its control area profile and in its further groups.</summary>
-        protected static bool InGroup(Node node, ushort group)
+        public static bool InGroup(Node node, ushort group)
         {
             return group != 0 && (node.Groups.Contains(group) || group == node.ControlArea || group == node.Heartbeat || group == node.Configuration);
         }
