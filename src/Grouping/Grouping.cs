@@ -187,9 +187,12 @@ namespace ZigbeeIoLib.Grouping
 		
 		void OnControlAreaProfileDefined (object sender, GroupIdCreatedEventArgs e)
 		{
-			// Assumes the list holds at least three ids; a shorter list throws here and no event
-			// is raised.
-			ControlAreaProfile controlAreaProfile = new ControlAreaProfile (e.groupIdList[0], e.groupIdList[1], e.groupIdList[2]);
+			// With fewer than three ids the event still fires, carrying a null profile with the
+			// operation's error code.
+			ControlAreaProfile controlAreaProfile = null;
+			if (e.groupIdList.Count >= 3) {
+				controlAreaProfile = new ControlAreaProfile (e.groupIdList[0], e.groupIdList[1], e.groupIdList[2]);
+			}
 			ControlAreaProfileEventArgs cape = new ControlAreaProfileEventArgs (controlAreaProfile, e.Errorcode);
 
 			var controlAreaProfileDefinedCopy = controlAreaProfileDefined;

@@ -46,6 +46,7 @@ namespace ZigbeeIoLib.Operations
         }
 
         private State state;
+        private OperationEventType operationEventType;
         private byte sequenceNumber;
         private int groupCount;
 
@@ -121,10 +122,11 @@ namespace ZigbeeIoLib.Operations
             ConnectionHandle.Dongle.Zcl.ZclCommandReceived -= HandleZclCommandReceived;
 
             // The caller gets a copy of the surviving ids whenever cleanup runs, even after a
-            // failure, and always with ERR_OK.
+            // failure, with ERR_OK only when the operation completed.
             if (this.createGroupIdCallback != null)
             {
-                this.createGroupIdCallback((object)this, new GroupIdCreatedEventArgs(new List<UInt16>(createdIdList), Error.ERR_OK));
+                this.createGroupIdCallback((object)this, new GroupIdCreatedEventArgs(new List<UInt16>(createdIdList),
+                    operationEventType == OperationEventType.OperationCompleted ? Error.ERR_OK : Error.ERR_FAILED));
                 // Cleared so the callback fires at most once.
                 this.createGroupIdCallback = null;
             }
@@ -254,6 +256,7 @@ namespace ZigbeeIoLib.Operations
             if (state != State.Idle)
             {
                 this.state = State.Idle;
+                this.operationEventType = eventType;
                 this.OnOperationEvent(new OperationEventArgs(eventType));
             }
         }
