@@ -83,11 +83,6 @@ namespace ZigbeeIoLib.Operations
 
             this.zigBeeNode = zigBeeNode;
             this.state = State.Idle;
-
-            if (this.controlZoneKind == ControlZoneKind.Undefined)
-            {
-                this.ConcludeOperation(OperationEventType.OperationFailed);
-            }
         }
 
         #endregion function ctor
@@ -98,6 +93,14 @@ namespace ZigbeeIoLib.Operations
 
         protected override void OnConnectSuccess()
         {
+            if (this.controlZoneKind == ControlZoneKind.Undefined)
+            {
+                // Left Idle, ConcludeOperation would do nothing.
+                this.state = State.Completed;
+                this.ConcludeOperation(OperationEventType.OperationFailed);
+                return;
+            }
+
             // Subscribed before the first request so no reply is missed; OnCleanup unsubscribes.
             ConnectionHandle.Dongle.Zcl.ZclCommandReceived += HandleZclCommandReceived;
 
