@@ -81,9 +81,12 @@ namespace ZigbeeIoLib.Tests
         public void AJobStartedWhileAnotherRunsIsBusy()
         {
             fixture.Start();
-            properties.ResetToFactoryNew();
 
-            Assert.Equal(Error.ERR_BUSY, GetVersionNumber().Errorcode);
+            DongleFixture.Wait<StringEventArgs>(h => properties.ResetToFactoryResult += h, h => properties.ResetToFactoryResult -= h, () =>
+            {
+                properties.ResetToFactoryNew();
+                Assert.Equal(Error.ERR_BUSY, GetVersionNumber().Errorcode);
+            });
         }
 
         [Fact]
