@@ -38,7 +38,7 @@ namespace DongleSimulator
             Address dest = Address.Parse(request.Arguments[3]);
             bool dongle = dest.AddressingMode == AddressingMode.Long ? dest.Target == Ieee : dest.Target == 0;
             Node owner = dest.AddressingMode == AddressingMode.Long
-                ? Network.InNetwork(Pan).FirstOrDefault(n => n.Ieee == dest.Target)
+                ? NodeWith(dest.Target)
                 : NodeAt((ushort)dest.Target);
             if (!dongle && (owner == null || owner.Type != NodeType.Router))
             {
@@ -49,7 +49,7 @@ namespace DongleSimulator
             var table = new List<object[]>();
             if (!dongle)
             {
-                Node parent = Network.InNetwork(Pan).FirstOrDefault(n => n.Ieee == owner.Parent);
+                Node parent = NodeWith(owner.Parent);
                 table.Add(parent == null
                     ? Entry(Ieee, 0, 0, 0, 0)
                     : Entry(parent.Ieee, parent.Nwk, NodeTypeFlag(parent), 0, Depth(parent)));
@@ -78,7 +78,7 @@ namespace DongleSimulator
         /// <summary>Hops from the dongle.</summary>
         int Depth(Node node)
         {
-            Node parent = Network.InNetwork(Pan).FirstOrDefault(n => n.Ieee == node.Parent);
+            Node parent = NodeWith(node.Parent);
             return parent == null ? 1 : 1 + Depth(parent);
         }
 

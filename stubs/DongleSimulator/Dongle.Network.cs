@@ -43,6 +43,12 @@ namespace DongleSimulator
             return Network.InNetwork(Pan).FirstOrDefault(n => n.Nwk == nwk);
         }
 
+        /// <summary>A node of the network the dongle is in, by IEEE address.</summary>
+        protected Node NodeWith(ulong ieee)
+        {
+            return Network.InNetwork(Pan).FirstOrDefault(n => n.Ieee == ieee);
+        }
+
         /// <summary>Whether the network is in the air: formed by the dongle, listed, or some node's.</summary>
         protected bool Known(ulong pan)
         {
@@ -72,7 +78,7 @@ namespace DongleSimulator
         void NwkAddrReq(Command request)
         {
             ulong ieee = Address.Parse(request.Arguments[3]).Target;
-            Node node = Network.InNetwork(Pan).FirstOrDefault(n => n.Ieee == ieee);
+            Node node = NodeWith(ieee);
             if (node == null)
             {
                 Reply(request, ErrFailed);
