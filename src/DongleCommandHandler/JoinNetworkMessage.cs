@@ -55,10 +55,13 @@ namespace ZigbeeIoLib.DongleCommandHandler
                         // ERR_FAILED.
                         if (cmd.Arguments.Count > 3)
                         {
-                            // Substring(2) drops a two character prefix before hex parsing; both
-                            // fields are read from the same argument.
+                            // Substring(2) drops a two character prefix before hex parsing; the
+                            // extended PAN id follows the IEEE address when the reply carries it.
                             this.ieeeAddress = UInt64.Parse(cmd.Arguments[3].Substring(2), System.Globalization.NumberStyles.HexNumber);
-                            this.extendedPanId = UInt64.Parse(cmd.Arguments[3].Substring(2), System.Globalization.NumberStyles.HexNumber);
+                            if (cmd.Arguments.Count > 4)
+                            {
+                                this.extendedPanId = UInt64.Parse(cmd.Arguments[4].Substring(2), System.Globalization.NumberStyles.HexNumber);
+                            }
                         }
                         else
                         {

@@ -33,7 +33,7 @@ namespace ZigbeeIoLib.DongleCommandHandler
 
                 if (errorResult == Error.ERR_OK)
                 {
-                    if (cmd.Arguments.Count > 3)
+                    if (cmd.Arguments.Count > 4)
                     {
                         this.nwkAddressOfInterest = ushort.Parse(cmd.Arguments[3]);
                         // Each pair of hex digits is one endpoint, e.g. "0B0C" gives 0x0B and
@@ -52,7 +52,7 @@ namespace ZigbeeIoLib.DongleCommandHandler
                     }
                     else
                     {
-                        // An OK response without address and endpoints is treated as a failure.
+                        // An OK response without address or endpoints is treated as a failure.
                         errorResult = Error.ERR_FAILED;
                     }
                 }

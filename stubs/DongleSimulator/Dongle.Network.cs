@@ -57,7 +57,7 @@ namespace DongleSimulator
 
         /// <summary>
         /// [Commissioning,JoinNetwork,REQ,s,Long(pan)]: joins a network in the air; the reply
-        /// carries the dongle's IEEE address.
+        /// carries the dongle's IEEE address and the extended PAN id.
         /// </summary>
         void JoinNetwork(Command request)
         {
@@ -69,7 +69,7 @@ namespace DongleSimulator
             }
             Pan = pan;
             FactoryNew = false;
-            Reply(request, ErrOk, Hex(Ieee));
+            Reply(request, ErrOk, Hex(Ieee), Hex(pan));
         }
 
         /// <summary>

@@ -105,6 +105,27 @@ namespace ZigbeeIoLib.Tests
         }
 
         [Fact]
+        public void TheJoinReplyGivesTheDonglesAddressAndTheExtendedPanId()
+        {
+            JoinNetworkMessage.SendMessage(6, 0x00178801CAFE0001);
+
+            var reply = (JoinNetworkMessage)Parse(JoinNetworkMessage.Parse, "[Commissioning,JoinNetwork,RSP,6,0,0x00178801000000D0,0x00178801CAFE0001]");
+
+            Assert.Equal(0x00178801000000D0UL, reply.IeeeAddress);
+            Assert.Equal(0x00178801CAFE0001UL, reply.ExtendedPanId);
+        }
+
+        [Fact]
+        public void AMatchReplyWithoutItsEndpointsFails()
+        {
+            MatchDescReqMessage.SendMessage(3, 4097, 0xC05F, 3, ZigBee.Address.Short(4097));
+
+            var reply = (MatchDescReqMessage)Parse(MatchDescReqMessage.Parse, "[Zdp,MatchDescr,RSP,3,0,4097]");
+
+            Assert.Equal(Error.ERR_FAILED, reply.ErrorResult);
+        }
+
+        [Fact]
         public void TheNeighbourTableReplyGivesItsEntriesWithTheirDeviceTypes()
         {
             MgmtLqiMessage.SendMessage(2, 0, ZigBee.Address.Short(0));
