@@ -281,9 +281,13 @@ namespace ZigbeeIoLib.DongleCommandHandler
                             if (parser != null)
                             {
                                 deviceMessage = parser(timeReceived, receivedCommand);
-                                // append the subscriber callback result
-                                subscriberMatches.Add(new KeyValuePair<DeviceMessageReceivedDelegate, DeviceMessage>(
-                                    this.subscribers[sipCommand], deviceMessage));
+                                // append the subscriber callback result, unless the parser did not
+                                // take the command
+                                if (deviceMessage != null)
+                                {
+                                    subscriberMatches.Add(new KeyValuePair<DeviceMessageReceivedDelegate, DeviceMessage>(
+                                        this.subscribers[sipCommand], deviceMessage));
+                                }
                             }
                         }
                     }
@@ -321,7 +325,7 @@ namespace ZigbeeIoLib.DongleCommandHandler
         /// Search for a command message parser subscribed to the subset of command corresponding to subType
         /// </summary>
         /// <param name="type">A device message type (ie., the specific command of the device message to watch for)</param>
-        /// <returns>A matching parser, or throws an exception.</returns>
+        /// <returns>A matching parser, or null when there is none.</returns>
         private DeviceMessageCommandParser FindRegistration(Command type)
         {
             // Works on a copy so the caller's command keeps its arguments.
@@ -348,9 +352,8 @@ namespace ZigbeeIoLib.DongleCommandHandler
                     command.Arguments.RemoveAt(command.Arguments.Count - 1);
                 }
             }
-            // Reached only after the bare component and function failed too; callers get an
-            // exception, never null.
-            throw new ArgumentException("No such parser");
+            // Reached only after the bare component and function failed too.
+            return null;
         }
 
         /// <summary>
@@ -483,6 +486,7 @@ namespace ZigbeeIoLib.DongleCommandHandler
                 {
                     // If i got a timeout, and the handler timed out,
                     // then the command failed unless it was already handled.
+                    history.StopRecording();
                     return true;
                 }
                 IList<CommandHistory.ReceivedCommand> subset = history.Subset(ackPrefix);
@@ -498,6 +502,7 @@ namespace ZigbeeIoLib.DongleCommandHandler
                         if (ackMessage != null && ackHandlers[result.Command.Component](ackMessage))
                         {
                             // handshake was successful because he handler invoked true
+                            history.StopRecording();
                             return false;
                         }
                     }

@@ -44,6 +44,11 @@ namespace ZigbeeIoLib.Tests
                     Interlocked.Increment(ref received);
                     done.Set();
                 });
+                // Neither a parser that does not take the line nor a prefix without any parser
+                // reaches its subscriber.
+                monitor.Register(ScanDataMessage.Type, (time, command) => null);
+                monitor.Subscribe(ScanDataMessage.Type, message => Interlocked.Increment(ref received));
+                monitor.Subscribe(new Command(CommandOptions.Partial, "Commissioning", "ScanArea"), message => Interlocked.Increment(ref received));
                 monitor.Start(port);
                 ScanAreaMessage.SendMessage(5, 5);
 
