@@ -74,7 +74,10 @@ namespace ZigbeeIoLib
                     // the previous callback has finished.
                     callbackDoneEvent.WaitOne(); // only one callback is allowed active at a time
                     callbackDoneEvent.Reset();
-                    handler.BeginInvoke(this, e, CompletionCallback<T>, null);
+                    // BeginInvoke takes a delegate with a single target, so all subscribers are
+                    // called through one.
+                    EventHandler<T> subscribers = (sender, args) => handler(sender, args);
+                    subscribers.BeginInvoke(this, e, CompletionCallback<T>, null);
                 }
             }
         }
@@ -83,9 +86,15 @@ namespace ZigbeeIoLib
         {
             var ar = (System.Runtime.Remoting.Messaging.AsyncResult)iar;
             var invokedMethod = (EventHandler<T>)ar.AsyncDelegate;
-            invokedMethod.EndInvoke(iar);
-            // Set runs only after EndInvoke returns; if the handler threw, EndInvoke rethrows and
-            // the event stays reset, so later callbacks would block.
+            try
+            {
+                invokedMethod.EndInvoke(iar);
+            }
+            catch (Exception)
+            {
+                // A subscriber's exception is not passed on: on this thread it would end the
+                // process, and the next callback must still be allowed to run.
+            }
             callbackDoneEvent.Set();
         }
 

@@ -37,6 +37,31 @@ namespace ZigbeeIoLib.Tests
         }
 
         [Fact]
+        public void EverySubscriberGetsTheEventAndOneThatThrowsStopsNoLaterEvent()
+        {
+            fixture.Start();
+            int called = 0;
+            EventHandler<StringEventArgs> counting = (s, e) => called++;
+            properties.VersionNumber += counting;
+            Assert.Equal(Error.ERR_OK, GetVersionNumber().Errorcode);
+            properties.VersionNumber -= counting;
+            Assert.Equal(1, called);
+
+            var thrown = new System.Threading.ManualResetEvent(false);
+            EventHandler<StringEventArgs> failing = (s, e) =>
+            {
+                thrown.Set();
+                throw new InvalidOperationException("subscriber fault");
+            };
+            properties.VersionNumber += failing;
+            properties.GetVersionNumber();
+            Assert.True(thrown.WaitOne(5000));
+            properties.VersionNumber -= failing;
+
+            Assert.Equal(Error.ERR_OK, GetVersionNumber().Errorcode);
+        }
+
+        [Fact]
         public void InitializeOnAPortWhereNothingAnswersFailsAndLeavesTheLibraryClosed()
         {
             fixture.Start();
