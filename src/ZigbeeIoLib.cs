@@ -344,7 +344,15 @@ namespace ZigbeeIoLib
                     // Exited can come before the last output lines are handled; this waits for them.
                     updateDongleProcess.WaitForExit();
                     updateDongleProcess.Close();
-                    File.Delete(updateDongleProcess.StartInfo.FileName);
+                    try
+                    {
+                        File.Delete(updateDongleProcess.StartInfo.FileName);
+                    }
+                    catch (Exception)
+                    {
+                        // A tool file that cannot be removed now does not change the update's
+                        // result, which is still reported below.
+                    }
                 }
                 catch (Exception exception)
                 {
@@ -384,9 +392,11 @@ namespace ZigbeeIoLib
             }
             else if (tokens[0].Equals("SB_XferDone", StringComparison.Ordinal) && tokens.Length > 1)
             {
-                // If the status does not parse, TryParse sets it to 0, which later counts as
-                // success.
-                byte.TryParse(tokens[1], out updateResultStatus);
+                // A status that does not parse counts as failure.
+                if (!byte.TryParse(tokens[1], out updateResultStatus))
+                {
+                    updateResultStatus = 0xFF;
+                }
             }
         }
 

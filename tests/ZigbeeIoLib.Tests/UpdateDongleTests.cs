@@ -26,7 +26,7 @@ namespace ZigbeeIoLib.Tests
         }
 
         [Fact]
-        public void UpdateDongleFlashesTheFileWithRisingProgress()
+        public void UpdateDongleFlashesTheFileWithRisingProgressEvenWhenTheToolFileCannotBeRemoved()
         {
             fixture.Start();
             ZigbeeIoLib.Close();
@@ -35,7 +35,17 @@ namespace ZigbeeIoLib.Tests
             string file = Path.GetTempFileName();
             File.WriteAllBytes(file, firmware);
             var progress = new List<byte>();
-            EventHandler<ProgressEventArgs> onProgress = (s, e) => progress.Add(e.Progress);
+            // Once the tool runs, a folder takes the place of its file, which File.Delete refuses.
+            string tool = Path.GetTempPath() + "SerialBootConsole.exe";
+            EventHandler<ProgressEventArgs> onProgress = (s, e) =>
+            {
+                progress.Add(e.Progress);
+                if (File.Exists(tool))
+                {
+                    File.Delete(tool);
+                    Directory.CreateDirectory(tool);
+                }
+            };
             ZigbeeIoLib.UpdateDongleProgress += onProgress;
             try
             {
@@ -45,6 +55,10 @@ namespace ZigbeeIoLib.Tests
             {
                 ZigbeeIoLib.UpdateDongleProgress -= onProgress;
                 File.Delete(file);
+                if (Directory.Exists(tool))
+                {
+                    Directory.Delete(tool);
+                }
             }
 
             Assert.Equal(firmware, fixture.Dongle.Firmware);
