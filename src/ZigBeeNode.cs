@@ -43,6 +43,11 @@ namespace ZigbeeIoLib
             return (Devicetype == other.Devicetype && IeeeAddress == other.IeeeAddress && ExtendedPanId == other.ExtendedPanId);
         }
 
+        public override bool Equals(object obj)
+        {
+            return Equals(obj as ZigBeeNode);
+        }
+
         public override int GetHashCode()
         {
             // Hashes only the address, which is consistent with Equals since equal nodes share an
