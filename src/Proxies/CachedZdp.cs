@@ -24,11 +24,7 @@ namespace ZigbeeIoLib.Proxies
         /// </summary>
         private NwkAddrEntry nwkAddrCache;
 
-        private EventHandler<ZdpAddressResponseCallbackEventArgs> nwkAddrCallback;
-
         private MatchDescEntry matchDescCache;
-
-        private EventHandler<ZdpMatchDescriptorResponseCallbackEventArgs> matchDescCallback;
 
         public CachedZdp(IActionRunner actionRunner, IZdp zdp)
         {
@@ -76,11 +72,11 @@ namespace ZigbeeIoLib.Proxies
                 IeeeAddrOfInterest = ieeeAddrOfInterest,
             };
 
-            // Only one callback can be pending; a second miss before the response arrives
-            // overwrites the first, and that earlier caller is never called back.
-            nwkAddrCallback = callback;
+            // The response goes to this entry and this caller, even when a later miss has replaced
+            // the entry or ClearCache has dropped it.
+            var entry = nwkAddrCache;
 
-            zdp.NwkAddrReq(destAddress, ieeeAddrOfInterest, NwkAddressRsp);
+            zdp.NwkAddrReq(destAddress, ieeeAddrOfInterest, (sender, e) => NwkAddressRsp(entry, callback, sender, e));
         }
 
         public void MatchDescReq(Address destAddress, ushort nwkAddrOfInterest, ushort profileId, ushort clusterId, EventHandler<ZdpMatchDescriptorResponseCallbackEventArgs> callback)
@@ -109,9 +105,9 @@ namespace ZigbeeIoLib.Proxies
                 ClusterId = clusterId,
             };
 
-            matchDescCallback = callback;
+            var entry = matchDescCache;
 
-            zdp.MatchDescReq(destAddress, nwkAddrOfInterest, profileId, clusterId, MatchDescRsp);
+            zdp.MatchDescReq(destAddress, nwkAddrOfInterest, profileId, clusterId, (sender, e) => MatchDescRsp(entry, callback, sender, e));
         }
 
         public void ClearCache()
@@ -120,41 +116,35 @@ namespace ZigbeeIoLib.Proxies
             matchDescCache = null;
         }
 
-        private void NwkAddressRsp(object sender, ZdpAddressResponseCallbackEventArgs e)
+        private void NwkAddressRsp(NwkAddrEntry entry, EventHandler<ZdpAddressResponseCallbackEventArgs> callback, object sender, ZdpAddressResponseCallbackEventArgs e)
         {
             // Failed responses are never cached, so the entry stays Incomplete and the next call
             // sends the request again.
             if (e.Errorcode == Error.ERR_OK)
             {
-                nwkAddrCache.EventArgs = new ZdpAddressResponseCallbackEventArgs(e);
-                nwkAddrCache.State = EntryState.Alive;
-                nwkAddrCache.CreationTime = actionRunner.GetElapsedMilliseconds();
+                entry.EventArgs = new ZdpAddressResponseCallbackEventArgs(e);
+                entry.State = EntryState.Alive;
+                entry.CreationTime = actionRunner.GetElapsedMilliseconds();
             }
 
-            if (nwkAddrCallback != null)
+            if (callback != null)
             {
-                nwkAddrCallback(sender, e);
-
-                // Reset only after the call, so a callback that issues a new request has that
-                // request's callback cleared here.
-                nwkAddrCallback = null;
+                callback(sender, e);
             }
         }
 
-        private void MatchDescRsp(object sender, ZdpMatchDescriptorResponseCallbackEventArgs e)
+        private void MatchDescRsp(MatchDescEntry entry, EventHandler<ZdpMatchDescriptorResponseCallbackEventArgs> callback, object sender, ZdpMatchDescriptorResponseCallbackEventArgs e)
         {
             if (e.Errorcode == Error.ERR_OK)
             {
-                matchDescCache.EventArgs = new ZdpMatchDescriptorResponseCallbackEventArgs(e);
-                matchDescCache.State = EntryState.Alive;
-                matchDescCache.CreationTime = actionRunner.GetElapsedMilliseconds();
+                entry.EventArgs = new ZdpMatchDescriptorResponseCallbackEventArgs(e);
+                entry.State = EntryState.Alive;
+                entry.CreationTime = actionRunner.GetElapsedMilliseconds();
             }
 
-            if (matchDescCallback != null)
+            if (callback != null)
             {
-                matchDescCallback(sender, e);
-
-                matchDescCallback = null;
+                callback(sender, e);
             }
         }
 

@@ -1,19 +1,22 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Text;
 using System.Threading;
 using DongleSimulator;
 using Philips.FlexUnit;
 using Xunit;
+using ZigBee;
 using ZigbeeIoLib.Actions;
 using ZigbeeIoLib.DongleCommandHandler;
+using ZigbeeIoLib.Proxies;
 
 namespace ZigbeeIoLib.Tests
 {
     /// <summary>
     /// The rules the jobs rest on, without a dongle: dispatch of received lines, the acknowledge
-    /// and the reply parsers. In the dongle collection, as the parsers share the library's
-    /// last-sent sequence numbers.
+    /// and the reply parsers, and the ZDP cache. In the dongle collection, as the parsers share
+    /// the library's last-sent sequence numbers.
     /// </summary>
     [Collection("Dongle")]
     public class DongleMessageTests
@@ -121,6 +124,82 @@ namespace ZigbeeIoLib.Tests
             Assert.Equal(ZigBeeNode.DeviceType.DEVICETYPE_ENDDEVICE, page.NeighborTableFragment[1].Devicetype);
             Assert.Equal(4100, page.NeighborTableFragment[1].NetworkAddress);
             Assert.Equal(Error.ERR_FAILED, empty.ErrorResult);
+        }
+    
+        /// <summary>A ZDP layer that keeps the callback of each request for the test to answer.</summary>
+        class HeldZdp : IZdp
+        {
+            public readonly List<EventHandler<ZdpAddressResponseCallbackEventArgs>> NwkAddr = new List<EventHandler<ZdpAddressResponseCallbackEventArgs>>();
+            public readonly List<EventHandler<ZdpMatchDescriptorResponseCallbackEventArgs>> MatchDesc = new List<EventHandler<ZdpMatchDescriptorResponseCallbackEventArgs>>();
+
+            public void MgmtLqiReq(Address destAddress, byte startIndex, EventHandler<MgmtLqiResponseEventArgs> callback)
+            {
+            }
+
+            public void IeeeAddrReq(Address destAddress, ushort nwkAddrOfInterest, EventHandler<ZdpAddressResponseCallbackEventArgs> callback)
+            {
+            }
+
+            public void NwkAddrReq(Address destAddress, ulong ieeeAddrOfInterest, EventHandler<ZdpAddressResponseCallbackEventArgs> callback)
+            {
+                NwkAddr.Add(callback);
+            }
+
+            public void MatchDescReq(Address destAddress, ushort nwkAddrOfInterest, ushort profileId, ushort clusterId, EventHandler<ZdpMatchDescriptorResponseCallbackEventArgs> callback)
+            {
+                MatchDesc.Add(callback);
+            }
+        }
+
+        static ZdpAddressResponseCallbackEventArgs NwkAddr(ulong ieee, ushort nwk)
+        {
+            return new ZdpAddressResponseCallbackEventArgs(ieee, nwk, Error.ERR_OK);
+        }
+
+        static ZdpMatchDescriptorResponseCallbackEventArgs Match(ushort nwk)
+        {
+            return new ZdpMatchDescriptorResponseCallbackEventArgs(nwk, new byte[] { 11 }, Error.ERR_OK);
+        }
+
+        [Fact]
+        public void TheZdpCacheAnswersARequestMadeFromACallbackOrClearedWhilePending()
+        {
+            var zdp = new HeldZdp();
+            var cache = new CachedZdp(new ActionRunner(), zdp);
+            int answered = 0;
+            cache.NwkAddrReq(Address.Short(0), 0x0101, (sender, e) => cache.NwkAddrReq(Address.Short(0), 0x0102, (s, a) => answered++));
+            cache.MatchDescReq(Address.Short(1), 1, 0xC05F, 0x0015, (sender, e) => cache.MatchDescReq(Address.Short(2), 2, 0xC05F, 0x0015, (s, a) => answered++));
+
+            cache.ClearCache();
+            zdp.NwkAddr[0](zdp, NwkAddr(0x0101, 1));
+            zdp.MatchDesc[0](zdp, Match(1));
+            zdp.NwkAddr[1](zdp, NwkAddr(0x0102, 2));
+            zdp.MatchDesc[1](zdp, Match(2));
+
+            Assert.Equal(2, answered);
+        }
+
+        [Fact]
+        public void TheZdpCacheKeepsEachAnswerForTheRequestItAnswers()
+        {
+            var zdp = new HeldZdp();
+            var cache = new CachedZdp(new ActionRunner(), zdp);
+            ZdpAddressResponseCallbackEventArgs address = null;
+            ZdpMatchDescriptorResponseCallbackEventArgs match = null;
+            cache.NwkAddrReq(Address.Short(0), 0x0101, (sender, e) => address = e);
+            cache.NwkAddrReq(Address.Short(0), 0x0102, null);
+            cache.MatchDescReq(Address.Short(1), 1, 0xC05F, 0x0015, (sender, e) => match = e);
+            cache.MatchDescReq(Address.Short(2), 2, 0xC05F, 0x0015, null);
+
+            zdp.NwkAddr[0](zdp, NwkAddr(0x0101, 1));
+            zdp.MatchDesc[0](zdp, Match(1));
+            cache.NwkAddrReq(Address.Short(0), 0x0102, null);
+            cache.MatchDescReq(Address.Short(2), 2, 0xC05F, 0x0015, null);
+
+            Assert.Equal(0x0101UL, address.IeeeAddressRemoteDevice);
+            Assert.Equal(1, match.NwkAddressOfInterest);
+            Assert.Equal(3, zdp.NwkAddr.Count);
+            Assert.Equal(3, zdp.MatchDesc.Count);
         }
     }
 }
