@@ -157,10 +157,10 @@ namespace ZigbeeIoLib.Operations
                 return;
             }
 
-            // Converted before the sequence check; responses to other requests are dropped by that
-            // check.
+            // Converted before the checks; commands of another kind and responses to other requests
+            // are dropped by them.
             ReadAttributesResponse readAttributesResponse = ZclCommand.As<ReadAttributesResponse>(e.zclCommand);
-            if (!((getSwVersionCallback != null) && (e.zclCommand.SequenceNumber == sequenceNumber)))
+            if (!((readAttributesResponse != null) && (getSwVersionCallback != null) && (e.zclCommand.SequenceNumber == sequenceNumber)))
             {
                 return;
             }

@@ -72,7 +72,7 @@ namespace DongleSimulator
         /// Sends a node's answer to a request as "[Zcl,Rec,REQ,src,dstEp,unicast,frameType,
         /// direction,ddr,mfr,mfrSpecific,z,cluster,cmdId+payload]"; a silent node sends nothing.
         /// </summary>
-        protected void ReplyZcl(Node node, ZclCommand request, ZclCommand response, bool unicast)
+        public void ReplyZcl(Node node, ZclCommand request, ZclCommand response, bool unicast)
         {
             if (node.Silent)
             {

@@ -1,5 +1,11 @@
+using System;
+using System.Linq;
+using System.Threading;
 using DongleSimulator;
+using Philips.FlexUnit;
 using Xunit;
+using ZigBee.Zcl;
+using ZigBee.Zcl.CommissioningCluster;
 
 namespace ZigbeeIoLib.Tests
 {
@@ -31,6 +37,33 @@ namespace ZigbeeIoLib.Tests
         {
             return DongleFixture.Wait<ReadMemoryBankDoneEventArgs>(h => memoryBank.ReadMemoryBankDone += h, h => memoryBank.ReadMemoryBankDone -= h,
                 () => memoryBank.ReadMemoryBank(Router(ieee), bank, address, length));
+        }
+
+        /// <summary>
+        /// Starts a job on a node that stays silent until the job's first request of the cluster
+        /// has gone out and another node has sent the frame made from that request's sequence
+        /// number; the node then answers the job's resend.
+        /// </summary>
+        void StartPastAnotherNodesFrame(Node node, Action start, ZclClusterId cluster, Func<byte, ZclCommand> frame)
+        {
+            lock (fixture.Dongle)
+            {
+                fixture.Dongle.Requests.Clear();
+                node.Silent = true;
+            }
+            start();
+            Command request = null;
+            while (request == null)
+            {
+                Thread.Sleep(10);
+                lock (fixture.Dongle)
+                {
+                    request = fixture.Dongle.Requests.FirstOrDefault(r => r.Function == "Send" && r.Arguments[4] == ((int)cluster).ToString());
+                }
+            }
+            ZclCommand stray = frame(byte.Parse(request.Arguments[10]));
+            fixture.Dongle.ReplyZcl(fixture.Dongle.Network.Find(WithoutMemory), stray, stray, false);
+            node.Silent = false;
         }
 
         [Fact]
@@ -79,6 +112,20 @@ namespace ZigbeeIoLib.Tests
             Assert.Equal(Error.ERR_OK, result.Errorcode);
             byte[] bank = fixture.Dongle.Network.Find(WithMemory).Memory[0x0203];
             Assert.Equal(new byte[] { 0, 7, 8, 9, 0 }, new[] { bank[0x0F], bank[0x10], bank[0x11], bank[0x12], bank[0x13] });
+        }
+
+        [Fact]
+        public void JobsOnANodePassOverAnotherNodesFrame()
+        {
+            fixture.Start();
+            Node node = fixture.Dongle.Network.Find(WithMemory);
+
+            StringEventArgs version = DongleFixture.Wait<StringEventArgs>(h => deviceInfo.SwVersionReturned += h, h => deviceInfo.SwVersionReturned -= h,
+                () => StartPastAnotherNodesFrame(node, () => deviceInfo.GetSoftwareVersion(Router(WithMemory)), ZclClusterId.Basic,
+                    z => new RestartDeviceResponse(z, ZclStatus.Success)));
+
+            Assert.Equal(Error.ERR_OK, version.Errorcode);
+            Assert.Equal(node.SwBuild, version.str);
         }
 
         [Fact]
