@@ -99,9 +99,9 @@ namespace ZigbeeIoLib.Operations
 
         private void HandleZclCommandReceived(object sender, ZclCommandReceivedEventArgs e)
         {
-            // Tunnel traffic from other operations or stale replies arriving in any other state is
-            // discarded.
-            if (state != State.DeviceNetworkFound) { return; }
+            // Tunnel traffic from other operations or stale replies arriving in any other state, and
+            // commands without the request's sequence number, are discarded.
+            if (state != State.DeviceNetworkFound || e.zclCommand.SequenceNumber != sequenceNumber) { return; }
             Timer.Stop(new ZigBeeIoTimerCallback(HandleZclTimeout));
             var transferData = new ZigBeeTunnelCluster.TransferData(e.zclCommand);
             // Any non-matching tunnel message, wrong opcode, bad status or a byte count other than

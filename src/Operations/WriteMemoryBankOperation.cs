@@ -103,10 +103,10 @@ namespace ZigbeeIoLib.Operations
 
         private void HandleZclCommandReceived(object sender, ZclCommandReceivedEventArgs e)
         {
-            if (state == State.DeviceNetworkFound)
+            if (state == State.DeviceNetworkFound && e.zclCommand.SequenceNumber == sequenceNumber)
             {
-                // Any ZCL command received in this state stops the timer, and one that is not a
-                // write response fails the operation.
+                // Any ZCL command with the request's sequence number stops the timer, and one that
+                // is not a write response fails the operation.
                 Timer.Stop(HandleZclTimeout);
 
                 TransferData transferData = new TransferData(e.zclCommand);

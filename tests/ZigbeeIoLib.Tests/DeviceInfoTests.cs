@@ -119,13 +119,23 @@ namespace ZigbeeIoLib.Tests
         {
             fixture.Start();
             Node node = fixture.Dongle.Network.Find(WithMemory);
+            Func<byte, ZclCommand> next = z => new RestartDeviceResponse((byte)(z + 1), ZclStatus.Success);
 
             StringEventArgs version = DongleFixture.Wait<StringEventArgs>(h => deviceInfo.SwVersionReturned += h, h => deviceInfo.SwVersionReturned -= h,
                 () => StartPastAnotherNodesFrame(node, () => deviceInfo.GetSoftwareVersion(Router(WithMemory)), ZclClusterId.Basic,
                     z => new RestartDeviceResponse(z, ZclStatus.Success)));
+            WriteMemoryBankDoneEventArgs written = DongleFixture.Wait<WriteMemoryBankDoneEventArgs>(h => memoryBank.WriteMemoryBankDone += h,
+                h => memoryBank.WriteMemoryBankDone -= h, () => StartPastAnotherNodesFrame(node,
+                    () => memoryBank.WriteMemoryBank(Router(WithMemory), 0x0305, 0x20, new byte[] { 0xA1 }), ZclClusterId.DataTransfer, next));
+            ReadMemoryBankDoneEventArgs read = DongleFixture.Wait<ReadMemoryBankDoneEventArgs>(h => memoryBank.ReadMemoryBankDone += h,
+                h => memoryBank.ReadMemoryBankDone -= h, () => StartPastAnotherNodesFrame(node,
+                    () => memoryBank.ReadMemoryBank(Router(WithMemory), 0x0305, 0x20, 1), ZclClusterId.DataTransfer, next));
 
             Assert.Equal(Error.ERR_OK, version.Errorcode);
             Assert.Equal(node.SwBuild, version.str);
+            Assert.Equal(Error.ERR_OK, written.Errorcode);
+            Assert.Equal(Error.ERR_OK, read.Errorcode);
+            Assert.Equal(new byte[] { 0xA1 }, read.Data);
         }
 
         [Fact]
