@@ -51,6 +51,8 @@ namespace ZigbeeIoLib.Operations
 
         private ControlAreaProfile controlAreaProfile;
 
+        private OperationEventType operationEventType;
+
 
         public ObtainControlAreaProfileOperation(IActionRunner actionRunner, IConnectionController connectionController, ZigBeeNode zigBeeNode, EventHandler<ControlAreaProfileEventArgs> callback) :
             base(actionRunner, connectionController, zigBeeNode.ExtendedPanId)
@@ -83,9 +85,10 @@ namespace ZigbeeIoLib.Operations
         {
             state = State.Idle;
             ConnectionHandle.Dongle.Zcl.ZclCommandReceived -= new EventHandler<ZclCommandReceivedEventArgs>(HandleZclCommandReceived);
-            // The callback reports ERR_OK even on failure; a failed run passes either a null
-            // profile or one with missing ids left at INVALID_GROUP_ID.
-            obtainControlAreaProfileCallback.Invoke(this, new ControlAreaProfileEventArgs(controlAreaProfile, Error.ERR_OK));
+            // ERR_OK only when the operation completed; a failed run passes ERR_FAILED with either
+            // a null profile or one with missing ids left at INVALID_GROUP_ID.
+            obtainControlAreaProfileCallback.Invoke(this, new ControlAreaProfileEventArgs(controlAreaProfile,
+                operationEventType == OperationEventType.OperationCompleted ? Error.ERR_OK : Error.ERR_FAILED));
             // Cleared so a second cleanup cannot call the caller again.
             obtainControlAreaProfileCallback = null;
             base.OnCleanup();
@@ -278,6 +281,7 @@ namespace ZigbeeIoLib.Operations
             if (this.state != State.Idle)
             {
                 this.state = State.Idle;
+                this.operationEventType = eventType;
                 OnOperationEvent(new OperationEventArgs(eventType));
             }
         }

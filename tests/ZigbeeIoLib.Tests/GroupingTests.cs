@@ -89,6 +89,19 @@ namespace ZigbeeIoLib.Tests
         }
 
         [Fact]
+        public void ObtainJobsOfANodeThatDoesNotAnswerFail()
+        {
+            Network network = DongleFixture.DefaultNetwork();
+            network.Find(Monitor).Silent = true;
+            fixture.Start(network);
+
+            ControlAreaProfileEventArgs profile = DongleFixture.Wait<ControlAreaProfileEventArgs>(h => grouping.ControlAreaProfileObtained += h,
+                h => grouping.ControlAreaProfileObtained -= h, () => grouping.ObtainControlAreaProfile(AreaNode(Monitor).ZigBeeNode));
+
+            Assert.Equal(Error.ERR_FAILED, profile.Errorcode);
+        }
+
+        [Fact]
         public void DefineControlAreaProfileSkipsIdsInUse()
         {
             Network network = DongleFixture.DefaultNetwork();
