@@ -54,6 +54,7 @@ namespace ZigbeeIoLib.Operations
         }
 
         private State state;
+        private OperationEventType operationEventType;
         private byte sequenceNumber;
         private UInt16 deviceNetworkAddress;
         private byte targetCommissioningEndpoint;
@@ -102,9 +103,10 @@ namespace ZigbeeIoLib.Operations
 
             ConnectionHandle.Dongle.Zcl.ZclCommandReceived -= HandleZclCommandReceived;
 
-            // Invoked on every cleanup, success or failure, always with ERR_OK; a null callback
-            // throws here. On failure the id may still be INVALID_GROUP_ID.
-            this.obtainGroupIdCallback((object)this, new ControlZoneIdEventArgs(controlZoneId, Error.ERR_OK));
+            // Invoked on every cleanup, with ERR_OK only when the operation completed; a null
+            // callback throws here. On failure the id may still be INVALID_GROUP_ID.
+            this.obtainGroupIdCallback((object)this, new ControlZoneIdEventArgs(controlZoneId,
+                operationEventType == OperationEventType.OperationCompleted ? Error.ERR_OK : Error.ERR_FAILED));
             this.obtainGroupIdCallback = null;
 
             base.OnCleanup();
@@ -321,6 +323,7 @@ namespace ZigbeeIoLib.Operations
             if (state != State.Idle)
             {
                 this.state = State.Idle;
+                this.operationEventType = eventType;
                 this.OnOperationEvent(new OperationEventArgs(eventType));
             }
         }

@@ -97,8 +97,11 @@ namespace ZigbeeIoLib.Tests
 
             ControlAreaProfileEventArgs profile = DongleFixture.Wait<ControlAreaProfileEventArgs>(h => grouping.ControlAreaProfileObtained += h,
                 h => grouping.ControlAreaProfileObtained -= h, () => grouping.ObtainControlAreaProfile(AreaNode(Monitor).ZigBeeNode));
+            ControlZoneIdEventArgs zone = DongleFixture.Wait<ControlZoneIdEventArgs>(h => grouping.ControlZoneIdObtained += h,
+                h => grouping.ControlZoneIdObtained -= h, () => grouping.ObtainControlZoneId(AreaNode(Monitor), ControlZoneKind.OccupancyControlZone));
 
             Assert.Equal(Error.ERR_FAILED, profile.Errorcode);
+            Assert.Equal(Error.ERR_FAILED, zone.Errorcode);
         }
 
         [Fact]
