@@ -103,6 +103,8 @@ namespace ZigbeeIoLib.Operations
             }
             else
             {
+                // Left Idle, ConcludeOperation would do nothing.
+                this.state = State.Completed;
                 this.ConcludeOperation(OperationEventType.OperationCompleted);
             }
         }
