@@ -54,8 +54,8 @@ namespace ZigbeeIoLib.Operations
         private bool startButtonLink;
         private bool buttonLinkStopped;
         /// <summary>
-        /// Set by the period timer or an interrupt. Checked after each device to decide whether to
-        /// reopen or close button-link.
+        /// Set by the period timer, an interrupt or a start in stop mode. Checked after each device
+        /// to decide whether to reopen or close button-link.
         /// </summary>
         private bool linkPeriodExpired;
 
@@ -83,6 +83,9 @@ namespace ZigbeeIoLib.Operations
             }
             else
             {
+                // No link period runs in stop mode, so a device that the stop result reports is
+                // followed by closing button-link, not by reopening it.
+                linkPeriodExpired = true;
                 StopButtonLink();
                 state = State.StopButtonLinkDevice;
             }
