@@ -119,11 +119,11 @@ namespace ZigbeeIoLib.Operations
                 }
                 else
                 {
+                    // Set before NextDispatch, so the Idle it leaves on concluding the operation
+                    // stays.
+                    state = State.ResolveNetworkAddress;
                     // Move onto next node
                     NextDispatch();
-                    // Overwrites the state NextDispatch set; if it just concluded the operation,
-                    // this moves it out of Idle again.
-                    state = State.ResolveNetworkAddress;
                 }
             }
         }
@@ -148,8 +148,8 @@ namespace ZigbeeIoLib.Operations
                     StartUnicastDispatches();
                     break;
                 case State.SendUnicastIdentify:
-                    NextDispatch();
                     state = State.ResolveNetworkAddress;
+                    NextDispatch();
                     break;
             }
         }
@@ -203,10 +203,9 @@ namespace ZigbeeIoLib.Operations
             if (unicastDispatchList != null)
             {
                 currentUnicastDispatch = unicastDispatchList.GetEnumerator();
-                NextDispatch();
-                // NextDispatch has already set the state or concluded; this assignment overrides
-                // an Idle left by concluding.
+                // Set before NextDispatch, which then sets its own state or concludes.
                 state = State.ResolveNetworkAddress;
+                NextDispatch();
             }
             else
             {
