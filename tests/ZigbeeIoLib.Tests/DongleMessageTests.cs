@@ -151,7 +151,7 @@ namespace ZigbeeIoLib.Tests
             Assert.Equal(4100, page.NeighborTableFragment[1].NetworkAddress);
             Assert.Equal(Error.ERR_FAILED, empty.ErrorResult);
         }
-    
+
         /// <summary>A ZDP layer that keeps the callback of each request for the test to answer.</summary>
         class HeldZdp : IZdp
         {
