@@ -56,7 +56,7 @@ namespace ZigbeeIoLib.Proxies
             // A true return from SendRequest is treated as a send failure here: the timer runs
             // only when it returns false, and on true the timeout path runs at once, reporting
             // ERR_TIMEOUT without waiting.
-            if (!DongleCmdHandler.SendRequest(ScanAreaMessage.SendMessage(SequenceNr, maxNrOfDevices), 200))
+            if (!DongleCmdHandler.SendRequest(ScanAreaMessage.SendMessage(SequenceNr, maxNrOfDevices), ShortTimeout))
             {
                 // Whichever of reply or timer fires first unsubscribes and clears the callback, so
                 // the caller is told at most once; the later one finds a null callback and does
@@ -74,7 +74,7 @@ namespace ZigbeeIoLib.Proxies
             ++SequenceNr;
             DongleCmdHandler.DoSubscribe(ScanDataMessage.Type, ScanDataMessage.Parse, ScanDataCallback);
             this.scanDataCallback = callback;
-            if (!DongleCmdHandler.SendRequest(ScanDataMessage.SendMessage(SequenceNr, index), 200))
+            if (!DongleCmdHandler.SendRequest(ScanDataMessage.SendMessage(SequenceNr, index), ShortTimeout))
             {
                 Timer.Start(ScanDataTimerExpired, ScanDataTimerTimeout);
             }
@@ -89,7 +89,7 @@ namespace ZigbeeIoLib.Proxies
             ++SequenceNr;
             DongleCmdHandler.DoSubscribe(InterpanIdentifyMessage.Type, InterpanIdentifyMessage.Parse, InterpanIdentifyCallback);
             this.interpanIdentifyCallback = callback;
-            if (!DongleCmdHandler.SendRequest(InterpanIdentifyMessage.SendMessage(SequenceNr, node.IeeeAddress, identifyPeriod), 200))
+            if (!DongleCmdHandler.SendRequest(InterpanIdentifyMessage.SendMessage(SequenceNr, node.IeeeAddress, identifyPeriod), ShortTimeout))
             {
                 Timer.Start(InterpanIdentifyTimerExpired, InterpanIdentifyTimerTimeout);
             }
@@ -104,7 +104,7 @@ namespace ZigbeeIoLib.Proxies
             ++SequenceNr;
             DongleCmdHandler.DoSubscribe(StartNetworkMessage.Type, StartNetworkMessage.Parse, StartNetworkCallback);
             this.startNetworkCallback = callback;
-            if (!DongleCmdHandler.SendRequest(StartNetworkMessage.SendMessage(SequenceNr), 200))
+            if (!DongleCmdHandler.SendRequest(StartNetworkMessage.SendMessage(SequenceNr), ShortTimeout))
             {
                 Timer.Start(StartNetworkTimerExpired, StartNetworkTimerTimeout);
             }
@@ -122,7 +122,7 @@ namespace ZigbeeIoLib.Proxies
             this.connectionHandle = handle;
             // The handle is kept so the timeout and the reply can both fill in and return the same
             // handle object.
-            if (!DongleCmdHandler.SendRequest(JoinNetworkMessage.SendMessage(SequenceNr, handle.Node.ExtendedPanId), 200))
+            if (!DongleCmdHandler.SendRequest(JoinNetworkMessage.SendMessage(SequenceNr, handle.Node.ExtendedPanId), ShortTimeout))
             {
                 Timer.Start(JoinNetworkTimerExpired, JoinNetworkTimerTimeout);
             }
@@ -137,7 +137,7 @@ namespace ZigbeeIoLib.Proxies
             ++SequenceNr;
             DongleCmdHandler.DoSubscribe(LinkDeviceMessage.Type, LinkDeviceMessage.Parse, LinkDeviceCallback);
             this.linkDeviceCallback = callback;
-            if (!DongleCmdHandler.SendRequest(LinkDeviceMessage.SendMessage(SequenceNr, deviceIeeeAddress), 200))
+            if (!DongleCmdHandler.SendRequest(LinkDeviceMessage.SendMessage(SequenceNr, deviceIeeeAddress), ShortTimeout))
             {
                 Timer.Start(LinkDeviceTimerExpired, LinkDeviceTimerTimeout);
             }
@@ -156,7 +156,7 @@ namespace ZigbeeIoLib.Proxies
             ++SequenceNr;
             this.ClassicJoinEventCallBack = callback;
             DongleCmdHandler.DoSubscribe(ClassicJoinMessage.Type, ClassicJoinMessage.Parse, FinishedClassicJoinCallback);
-            DongleCmdHandler.SendRequest(ClassicJoinMessage.SendMessage(SequenceNr), 200);
+            DongleCmdHandler.SendRequest(ClassicJoinMessage.SendMessage(SequenceNr), ShortTimeout);
 
         }
         //Overload to handle a message
@@ -199,7 +199,7 @@ namespace ZigbeeIoLib.Proxies
             // Here the send result is used the other way from the other requests: a true return
             // unsubscribes and reports ERR_FAILED at once. No timer is started, so otherwise the
             // callback waits for a button-link message.
-            if (DongleCmdHandler.SendRequest(ButtonLinkDeviceMessage.SendMessage(SequenceNr, startButtonLink), 200))
+            if (DongleCmdHandler.SendRequest(ButtonLinkDeviceMessage.SendMessage(SequenceNr, startButtonLink), ShortTimeout))
             {
                 DongleCmdHandler.UnSubscribe(ButtonLinkDeviceMessage.Type, ButtonLinkDeviceCallback);
                 buttonLinkSubscribed = false;
@@ -213,7 +213,7 @@ namespace ZigbeeIoLib.Proxies
             ++SequenceNr;
             DongleCmdHandler.DoSubscribe(ResetDeviceMessage.Type, ResetDeviceMessage.Parse, ResetDeviceCallback);
             this.resetDeviceCallback = callback;
-            if (!DongleCmdHandler.SendRequest(ResetDeviceMessage.SendMessage(SequenceNr, deviceIeeeAddress), 200))
+            if (!DongleCmdHandler.SendRequest(ResetDeviceMessage.SendMessage(SequenceNr, deviceIeeeAddress), ShortTimeout))
             {
                 Timer.Start(ResetDeviceTimerExpired, ResetDeviceTimerTimeout);
             }

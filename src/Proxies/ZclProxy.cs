@@ -60,8 +60,7 @@ namespace ZigbeeIoLib.Proxies
                 ShortTimeout))
 			{
 				if (AckMessage != null) {
-					// 0 = Error.ERR_SUCCESS
-					if (AckMessage.ReturnValue == 0) {
+					if (AckMessage.ReturnValue == AcknowledgeMessage.ACK_SUCCESS) {
 						zclStatus = ZclStatus.Success;
 					}
 				}
