@@ -50,8 +50,8 @@ namespace ZigbeeIoLib.DongleCommandHandler
                         // ERR_FAILED.
                         if (cmd.Arguments.Count > 4)
                         {
-                            ieeeAddress = ulong.Parse(((string) cmd.Arguments[3]).Substring(2), NumberStyles.HexNumber);
-                            networkAddress = ushort.Parse((string) cmd.Arguments[4]);
+                            ieeeAddress = ulong.Parse(cmd.Arguments[3].Substring(2), NumberStyles.HexNumber);
+                            networkAddress = ushort.Parse(cmd.Arguments[4]);
                         }
                         else
                         {

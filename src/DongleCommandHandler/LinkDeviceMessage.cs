@@ -49,7 +49,7 @@ namespace ZigbeeIoLib.DongleCommandHandler
                         {
                             // Decimal parse; a value above 65535 throws OverflowException out of
                             // the constructor.
-                            networkAddress = ushort.Parse((string) cmd.Arguments[3]);
+                            networkAddress = ushort.Parse(cmd.Arguments[3]);
                         }
                         else
                         {

@@ -55,7 +55,7 @@ namespace ZigbeeIoLib.DongleCommandHandler
                         {
                             // The first two characters are cut off as a prefix before the value is
                             // parsed as hex.
-                            extPanId = ulong.Parse(((string) cmd.Arguments[3]).Substring(2), NumberStyles.HexNumber);
+                            extPanId = ulong.Parse(cmd.Arguments[3].Substring(2), NumberStyles.HexNumber);
                         }
                         else
                         {
