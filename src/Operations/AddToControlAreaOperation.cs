@@ -112,8 +112,8 @@ namespace ZigbeeIoLib.Operations
                         // and cluster.
                         MatchDescReq(Address.Short(deviceNetworkAddress),
                             deviceNetworkAddress,
-                            0xC05F,
-                            0x0015);
+                            ProfileidClsnpro,
+                            (ushort)ZclClusterId.Commissioning);
 
                         state = State.FindEndpoint;
                     }
@@ -200,7 +200,7 @@ namespace ZigbeeIoLib.Operations
                     {
                         if (e.zclCommand.SequenceNumber == sequenceNumber)
                         {
-                            if (restartDeviceResponse.Status == 0) // success = 0
+                            if (restartDeviceResponse.Status == ZclStatus.Success)
                             {
                                 ConcludeOperation(OperationEventType.OperationCompleted);
                             }
@@ -263,7 +263,7 @@ namespace ZigbeeIoLib.Operations
 
         private void SendZclCommand(ZigBee.Address destAddr, ZclCommand zclCommand)
         {
-            ConnectionHandle.Dongle.Zcl.SendZclCommand(destAddr, 20, zclCommand,
+            ConnectionHandle.Dongle.Zcl.SendZclCommand(destAddr, ZclEndpointUserControlMultione, zclCommand,
                 ActionRunner.EventActionDelegate<ZclResultCallbackEventArgs>(ZclResultCallback));
         }
 

@@ -180,7 +180,7 @@ namespace ZigbeeIoLib.Operations
 
                     // Asks the device which of its endpoints match this profile and cluster; the
                     // first match becomes the target of every unicast command.
-                    this.MatchDescReq(Address.Short(this.deviceNetworkAddress), this.deviceNetworkAddress, 0xC05F, 0x0015);
+                    this.MatchDescReq(Address.Short(this.deviceNetworkAddress), this.deviceNetworkAddress, ProfileidClsnpro, (ushort)ZclClusterId.Commissioning);
 
                     this.state = State.FindEndpoint;
                 }
@@ -244,7 +244,7 @@ namespace ZigbeeIoLib.Operations
                 this.state == State.WriteMonitorConfiguration ||
                 this.state == State.SendRestartDevice)
             {
-                if (e.zclStatus != 0)
+                if (e.zclStatus != ZclStatus.Success)
                 {
                     this.ConcludeOperation(OperationEventType.OperationFailed);
                 }
@@ -441,7 +441,7 @@ namespace ZigbeeIoLib.Operations
                     if (restartDeviceResponse != null && e.zclCommand.SequenceNumber == this.sequenceNumber)
                     {
                         // Any nonzero restart status fails the operation.
-                        if (restartDeviceResponse.Status == 0)
+                        if (restartDeviceResponse.Status == ZclStatus.Success)
                         {
                             this.ConcludeOperation(OperationEventType.OperationCompleted);
                         }
@@ -533,7 +533,7 @@ namespace ZigbeeIoLib.Operations
 
         private void SendZclCommand(Address destAddr, ZclCommand zclCommand)
         {
-            ConnectionHandle.Dongle.Zcl.SendZclCommand(destAddr, (Byte)20, zclCommand, ActionRunner.EventActionDelegate<ZclResultCallbackEventArgs>(ZclResultCallback));
+            ConnectionHandle.Dongle.Zcl.SendZclCommand(destAddr, ZclEndpointUserControlMultione, zclCommand, ActionRunner.EventActionDelegate<ZclResultCallbackEventArgs>(ZclResultCallback));
         }
 
         #endregion function SendZclCommand
@@ -571,7 +571,7 @@ namespace ZigbeeIoLib.Operations
             ZclCommand getAreaAssignment = new GetAreaAssignment(sequenceNumber, this.controlZoneIdOld);
             // Broadcast because any device may still use the old zone; each reply carries its
             // source address.
-            SendZclCommand(Address.Broadcast(BroadcastMode.RxOnWhenIdle, (Byte)0xFF), getAreaAssignment);
+            SendZclCommand(Address.Broadcast(BroadcastMode.RxOnWhenIdle, 0xFF), getAreaAssignment);
 
             Timer.Start(HandleZclMulticastTimeout, ZCL_MULTICAST_TIMEOUT);
         }
@@ -644,7 +644,7 @@ namespace ZigbeeIoLib.Operations
 
             // Sent last, after the zone and monitor writes; only its reply can complete the
             // operation.
-            ZclCommand restartDevice = new RestartDevice(sequenceNumber, RestartDevice.StartupModeOption.RestartUsingCurrentParameterSet, RestartDevice.ImmediateOption.DeviceMustRestartImmediatelyAfterDelay, (Byte)0, (Byte)0);
+            ZclCommand restartDevice = new RestartDevice(sequenceNumber, RestartDevice.StartupModeOption.RestartUsingCurrentParameterSet, RestartDevice.ImmediateOption.DeviceMustRestartImmediatelyAfterDelay, 0, 0);
             SendZclCommand(Address.Short(this.deviceNetworkAddress, this.targetCommissioningEndpoint), restartDevice);
 
             Timer.Start(HandleZclTimeout, ZclTimeout);

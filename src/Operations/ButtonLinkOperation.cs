@@ -159,7 +159,7 @@ namespace ZigbeeIoLib.Operations
 
                         // Profile 0xC05F, cluster 0x0015 is tried first; MatchDescRsp retries once
                         // with profile 0xC05E.
-                        MatchDescReq(Address.Short(deviceNetworkAddress), deviceNetworkAddress, 0xC05F, 0x0015);
+                        MatchDescReq(Address.Short(deviceNetworkAddress), deviceNetworkAddress, ProfileidClsnpro, (ushort)ZclClusterId.Commissioning);
                         state = State.FindCommissioingEndpoint;
                     }
                     else
@@ -185,7 +185,7 @@ namespace ZigbeeIoLib.Operations
                         {
                             retry = true;
 
-                            MatchDescReq(Address.Short(deviceNetworkAddress), deviceNetworkAddress, 0xC05F, 0x0015);
+                            MatchDescReq(Address.Short(deviceNetworkAddress), deviceNetworkAddress, ProfileidClsnpro, (ushort)ZclClusterId.Commissioning);
                             state = State.FindCommissioingEndpoint;
                         }
                     }
@@ -220,7 +220,7 @@ namespace ZigbeeIoLib.Operations
                     {
                         retry = false;
 
-                        MatchDescReq(Address.Short(deviceNetworkAddress), deviceNetworkAddress, 0xC05E, 0x0015);
+                        MatchDescReq(Address.Short(deviceNetworkAddress), deviceNetworkAddress, ProfileIdZll, (ushort)ZclClusterId.Commissioning);
                     }
                     else
                     {
@@ -280,7 +280,7 @@ namespace ZigbeeIoLib.Operations
                     if (restartResp != null && e.zclCommand.SequenceNumber == sequenceNumber)
                     {
                         // Status 0 means the device accepted the restart.
-                        if (restartResp.Status == 0)
+                        if (restartResp.Status == ZclStatus.Success)
                         {
                             deviceButtonLinkedCallback(this, new DeviceButtonLinkedEventArgs(deviceIeeeAddress, false, Error.ERR_OK));
                         }
@@ -348,7 +348,7 @@ namespace ZigbeeIoLib.Operations
         {
             sequenceNumber = ConnectionHandle.Dongle.Zcl.GetNextSequenceNumber();
 
-            ZclCommand zclCmd = new RestartDevice(sequenceNumber, RestartDevice.StartupModeOption.RestartUsingCurrentParameterSet, RestartDevice.ImmediateOption.DeviceMustRestartImmediatelyAfterDelay, (byte)0, (byte)0);
+            ZclCommand zclCmd = new RestartDevice(sequenceNumber, RestartDevice.StartupModeOption.RestartUsingCurrentParameterSet, RestartDevice.ImmediateOption.DeviceMustRestartImmediatelyAfterDelay, 0, 0);
 
             SendZclCommand(Address.Short(deviceNetworkAddress, commissioningEndpoint), zclCmd);
 
@@ -393,7 +393,7 @@ namespace ZigbeeIoLib.Operations
 
         private void SendZclCommand(Address destAddr, ZclCommand zclCommand)
         {
-            ConnectionHandle.Dongle.Zcl.SendZclCommand(destAddr, 20, zclCommand, ActionRunner.EventActionDelegate<ZclResultCallbackEventArgs>(ZclResultCallback));
+            ConnectionHandle.Dongle.Zcl.SendZclCommand(destAddr, ZclEndpointUserControlMultione, zclCommand, ActionRunner.EventActionDelegate<ZclResultCallbackEventArgs>(ZclResultCallback));
         }
 
         /// <summary>

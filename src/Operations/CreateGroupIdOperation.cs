@@ -127,7 +127,7 @@ namespace ZigbeeIoLib.Operations
             // failure, with ERR_OK only when the operation completed.
             if (this.createGroupIdCallback != null)
             {
-                this.createGroupIdCallback((object)this, new GroupIdCreatedEventArgs(new List<UInt16>(createdIdList),
+                this.createGroupIdCallback(this, new GroupIdCreatedEventArgs(new List<UInt16>(createdIdList),
                     operationEventType == OperationEventType.OperationCompleted ? Error.ERR_OK : Error.ERR_FAILED));
                 // Cleared so the callback fires at most once.
                 this.createGroupIdCallback = null;
@@ -241,7 +241,7 @@ namespace ZigbeeIoLib.Operations
         {
             ConnectionHandle.Dongle.Zcl.SendZclCommand(
                 destAddr,
-                20,
+                ZclEndpointUserControlMultione,
                 zclCommand,
                 ActionRunner.EventActionDelegate<ZclResultCallbackEventArgs>(ZclResultCallback)
             );

@@ -317,7 +317,7 @@ namespace ZigbeeIoLib.Operations
         {
             // The request is sent to the device itself, asking about its own endpoints in profile
             // 0xC05F.
-            MatchDescReq(Address.Short(networkAddressDeviceOfInterest), networkAddressDeviceOfInterest, 0xC05F, (ushort)zclClusterId);
+            MatchDescReq(Address.Short(networkAddressDeviceOfInterest), networkAddressDeviceOfInterest, ProfileidClsnpro, (ushort)zclClusterId);
         }
 
         private void MatchDescReq(Address destAddr, ushort nwkAddrOfInterest, ushort profileId, ushort clusterId)
@@ -360,7 +360,7 @@ namespace ZigbeeIoLib.Operations
 
         private void SendZclCommand(Address destAddr, ZclCommand zclCommand)
         {
-            ConnectionHandle.Dongle.Zcl.SendZclCommand(destAddr, 20, zclCommand, ActionRunner.EventActionDelegate<ZclResultCallbackEventArgs>(ZclResultCallback));
+            ConnectionHandle.Dongle.Zcl.SendZclCommand(destAddr, ZclEndpointUserControlMultione, zclCommand, ActionRunner.EventActionDelegate<ZclResultCallbackEventArgs>(ZclResultCallback));
         }
 
         /// <summary>

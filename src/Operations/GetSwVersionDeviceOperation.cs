@@ -110,7 +110,7 @@ namespace ZigbeeIoLib.Operations
                 networkAddressTargetEndpoint = e.NetworkAddressRemoteDevice;
                 // Asks the node itself which endpoint serves the Basic cluster under profile
                 // 0xC05F.
-                this.MatchDescReq(Address.Short(networkAddressTargetEndpoint), networkAddressTargetEndpoint, 0xC05F, (ushort)ZclClusterId.Basic);
+                this.MatchDescReq(Address.Short(networkAddressTargetEndpoint), networkAddressTargetEndpoint, ProfileidClsnpro, (ushort)ZclClusterId.Basic);
                 state = State.FindEndpoint;
             }
             else
@@ -233,8 +233,7 @@ namespace ZigbeeIoLib.Operations
 
         void SendZclCommand(Address destAddr, ZclCommand zclCommand)
         {
-            // 20 is passed to the dongle's send call as its timeout argument.
-            ConnectionHandle.Dongle.Zcl.SendZclCommand(destAddr, 20, zclCommand, this.ActionRunner.EventActionDelegate<ZclResultCallbackEventArgs>(this.ZclResultCallback));
+            ConnectionHandle.Dongle.Zcl.SendZclCommand(destAddr, ZclEndpointUserControlMultione, zclCommand, this.ActionRunner.EventActionDelegate<ZclResultCallbackEventArgs>(this.ZclResultCallback));
         }
 
         void ConcludeOperation(OperationEventType eventType)

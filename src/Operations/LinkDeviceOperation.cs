@@ -100,8 +100,8 @@ namespace ZigbeeIoLib.Operations
                     this.MatchDescReq(
                         ZigBee.Address.Short(this.deviceNetworkAddress),
                         this.deviceNetworkAddress,
-                        0xC05F,
-                        0x0015);
+                        ProfileidClsnpro,
+                        (ushort)ZclClusterId.Commissioning);
 
                     state = State.FindCommissioingEndpoint;
                 }
@@ -179,8 +179,7 @@ namespace ZigbeeIoLib.Operations
 
                     if ((restartDeviceResponse != null) && (e.zclCommand.SequenceNumber == sequenceNumber) )
                     {
-                        // Only status 0 counts as success.
-                        if (restartDeviceResponse.Status == 0)
+                        if (restartDeviceResponse.Status == ZclStatus.Success)
                         {
                             ConcludeOperation(OperationEventType.OperationCompleted);
                         }
@@ -278,9 +277,7 @@ namespace ZigbeeIoLib.Operations
 
         private void SendZclCommand(ZigBee.Address destAddr, ZigBee.Zcl.ZclCommand zclCommand)
         {
-            // The value 20 is passed to the dongle together with every ZCL command sent by this
-            // operation.
-            ConnectionHandle.Dongle.Zcl.SendZclCommand(destAddr, 20, zclCommand, ActionRunner.EventActionDelegate<ZclResultCallbackEventArgs>(ZclResultCallback));
+            ConnectionHandle.Dongle.Zcl.SendZclCommand(destAddr, ZclEndpointUserControlMultione, zclCommand, ActionRunner.EventActionDelegate<ZclResultCallbackEventArgs>(ZclResultCallback));
         }
 
         private void ConcludeOperation(OperationEventType eventType)

@@ -103,7 +103,7 @@ namespace ZigbeeIoLib.Operations
                     this.deviceNetworkAddress = e.NetworkAddressRemoteDevice;
                     // Asks the device itself which endpoint supports the commissioning cluster
                     // under profile 0xC05F.
-                    this.MatchDescReq(ZigBee.Address.Short(this.deviceNetworkAddress), deviceNetworkAddress, 0xC05F, (ushort)ZclClusterId.Commissioning);
+                    this.MatchDescReq(ZigBee.Address.Short(this.deviceNetworkAddress), deviceNetworkAddress, ProfileidClsnpro, (ushort)ZclClusterId.Commissioning);
                     this.state = State.FindEndpoint;
                 }
                 else
@@ -175,7 +175,7 @@ namespace ZigbeeIoLib.Operations
                                     bool isValid = UInt16.TryParse(attribute.Value.ToString(), out groupId);
                                     if (isValid)
                                     {
-                                        switch ((UInt16)attribute.AttributeId)
+                                        switch (attribute.AttributeId)
                                         {
                                             case 0x4030:
                                                 controlAreaProfile.ControlAreaGroupId = groupId;
@@ -270,8 +270,7 @@ namespace ZigbeeIoLib.Operations
 
         private void SendZclCommand(ZigBee.Address destAddr, ZclCommand zclCommand)
         {
-            // The literal 20 is passed through to the dongle as given.
-            this.ConnectionHandle.Dongle.Zcl.SendZclCommand(destAddr, 20, zclCommand, this.ActionRunner.EventActionDelegate<ZclResultCallbackEventArgs>(this.ZclResultCallback));
+            this.ConnectionHandle.Dongle.Zcl.SendZclCommand(destAddr, ZclEndpointUserControlMultione, zclCommand, this.ActionRunner.EventActionDelegate<ZclResultCallbackEventArgs>(this.ZclResultCallback));
         }
 
         private void ConcludeOperation(OperationEventType eventType)

@@ -105,7 +105,7 @@ namespace ZigbeeIoLib.Operations
 
             // Invoked on every cleanup, with ERR_OK only when the operation completed; a null
             // callback throws here. On failure the id may still be INVALID_GROUP_ID.
-            this.obtainGroupIdCallback((object)this, new ControlZoneIdEventArgs(controlZoneId,
+            this.obtainGroupIdCallback(this, new ControlZoneIdEventArgs(controlZoneId,
                 operationEventType == OperationEventType.OperationCompleted ? Error.ERR_OK : Error.ERR_FAILED));
             this.obtainGroupIdCallback = null;
 
@@ -125,7 +125,7 @@ namespace ZigbeeIoLib.Operations
                         this.deviceNetworkAddress = e.NetworkAddressRemoteDevice;
                         // Asks the device itself which of its endpoints supports cluster 0x0015
                         // under profile 0xC05F.
-                        this.MatchDescReq(Address.Short(deviceNetworkAddress), deviceNetworkAddress, 0xC05F, 0x0015);
+                        this.MatchDescReq(Address.Short(deviceNetworkAddress), deviceNetworkAddress, ProfileidClsnpro, (ushort)ZclClusterId.Commissioning);
                         this.state = State.FindEndpoint;
                     }
                     else
@@ -306,7 +306,7 @@ namespace ZigbeeIoLib.Operations
         {
             ConnectionHandle.Dongle.Zcl.SendZclCommand(
                 destAddr,
-                20,
+                ZclEndpointUserControlMultione,
                 zclCommand,
                 ActionRunner.EventActionDelegate<ZclResultCallbackEventArgs>(ZclResultCallback)
             );

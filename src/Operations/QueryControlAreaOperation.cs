@@ -230,7 +230,7 @@ namespace ZigbeeIoLib.Operations
             sequenceNumber = ConnectionHandle.Dongle.Zcl.GetNextSequenceNumber();
             // The index is always below the list count here: both callers check it, and the walk
             // starts only with a non-empty list.
-            ZclCommand zclCMD = new Control_Area_Information_Cluster.GetQueryDeviceInfo(sequenceNumber, (ushort)nwkAddressList[nwkAddressListIndex]);
+            ZclCommand zclCMD = new Control_Area_Information_Cluster.GetQueryDeviceInfo(sequenceNumber, nwkAddressList[nwkAddressListIndex]);
             SendZclCommand(responderAddress, zclCMD);
 
             Timer.Start(HandleZclTimeout, ZclTimeout );
@@ -238,7 +238,7 @@ namespace ZigbeeIoLib.Operations
 
         private void SendZclCommand(Address destAddr, ZclCommand zclCommand)
         {
-            ConnectionHandle.Dongle.Zcl.SendZclCommand(destAddr, 20, zclCommand,
+            ConnectionHandle.Dongle.Zcl.SendZclCommand(destAddr, ZclEndpointUserControlMultione, zclCommand,
                                                         ActionRunner.EventActionDelegate<ZclResultCallbackEventArgs>(ZclResultCallback));
         }
 

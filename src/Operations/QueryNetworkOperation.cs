@@ -156,7 +156,7 @@ namespace ZigbeeIoLib.Operations
                     // with 0xFF.
                     if (e.neighborTableEntries > e.startIndex + e.neighborTableListCount)
                     {
-                        neighbor.Index = (byte)((int)neighbor.Index + e.neighborTableListCount);
+                        neighbor.Index = (byte)(neighbor.Index + e.neighborTableListCount);
                         MgmtLqiReq(neighbor.Index, destAddress);
                         return;
                     }

@@ -141,7 +141,7 @@ namespace ZigbeeIoLib.Operations
                 // The match request goes to the device itself, asking for an endpoint with this
                 // profile and cluster pair.
                 MatchDescReq(Address.Short(e.NetworkAddressRemoteDevice), e.NetworkAddressRemoteDevice,
-                    49247, 4386);
+                    ProfileidClsnpro, (ushort)ZclClusterId.DataTransfer);
                 state = State.FindDataTransferEndpoint;
             }
             else
@@ -237,7 +237,7 @@ namespace ZigbeeIoLib.Operations
 
         private void SendZclCommand(Address destAddr, ZigBee.Zcl.ZclCommand zclCommand)
         {
-            ConnectionHandle.Dongle.Zcl.SendZclCommand(destAddr, 20, zclCommand,
+            ConnectionHandle.Dongle.Zcl.SendZclCommand(destAddr, ZclEndpointUserControlMultione, zclCommand,
                 ActionRunner.EventActionDelegate<ZclResultCallbackEventArgs>(ZclResultCallback));
         }
     }

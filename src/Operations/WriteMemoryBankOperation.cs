@@ -191,7 +191,7 @@ namespace ZigbeeIoLib.Operations
 
         private void ZclResultCallback(object sender, ZclResultCallbackEventArgs e)
         {
-            if (e.zclStatus != 0)
+            if (e.zclStatus != ZigBee.Zcl.ZclStatus.Success)
             {
                 ConcludeOperation(OperationEventType.OperationFailed);
             }

@@ -97,7 +97,7 @@ namespace ZigbeeIoLib.Operations
                     ushort networkAddress = e.NetworkAddressRemoteDevice;
                     // Finds the endpoint that supports the Identify cluster (0x0003) in profile
                     // 0xC05F on the resolved device.
-                    MatchDescReq(Address.Short(networkAddress), networkAddress, 0xC05F, 0x0003);
+                    MatchDescReq(Address.Short(networkAddress), networkAddress, ProfileidClsnpro, (ushort)ZclClusterId.Identify);
                     state = State.FindEndpoint;
                 }
                 else {
@@ -184,10 +184,10 @@ namespace ZigbeeIoLib.Operations
 
         private void SendZclCommand(Address destAddr, ZclCommand zclCommand)
         {
-            ConnectionHandle.Dongle.Zcl.SendZclCommand(destAddr, 20, zclCommand, ActionRunner.EventActionDelegate<ZclResultCallbackEventArgs>(ZclResultCallback));
+            ConnectionHandle.Dongle.Zcl.SendZclCommand(destAddr, ZclEndpointUserControlMultione, zclCommand, ActionRunner.EventActionDelegate<ZclResultCallbackEventArgs>(ZclResultCallback));
             // Unicast waits 250 ms; group and broadcast wait 1000 ms before HandleZclTimeout
             // advances the state.
-            Timer.Start(HandleZclTimeout, destAddr.AddressingMode == AddressingMode.Short ? 250 : 1000);
+            Timer.Start(HandleZclTimeout, destAddr.AddressingMode == AddressingMode.Short ? UnicastDelay : BroadcastDelay);
         }
 
         private void ZclIdentify(Address destAddress)
