@@ -32,10 +32,10 @@ namespace ZigbeeIoLib
         {
         }
 
-        public ControlZoneIdEventArgs(ushort controlZoneProfile, Error error) :
+        public ControlZoneIdEventArgs(ushort controlZoneId, Error error) :
             base(error)
         {
-            this.controlZoneId = controlZoneProfile;
+            this.controlZoneId = controlZoneId;
         }
     }
 

@@ -230,7 +230,7 @@ namespace ZigbeeIoLib.DongleCommandHandler
             var timeReceived = System.DateTime.Now;
             // The working copy is shortened one argument per pass, while parsers always get the
             // full received command.
-            var sipCommand = MakeCopyOfCommand(receivedCommand);
+            var prefixCommand = MakeCopyOfCommand(receivedCommand);
             // Matches are gathered under the locks and acted on afterwards, so callbacks and
             // message storage run without holding subscribers or parsers.
             var parserMatches = new List<KeyValuePair<Command, DeviceMessage>>();
@@ -242,16 +242,16 @@ namespace ZigbeeIoLib.DongleCommandHandler
                 while (true)
                 {
                     DeviceMessage deviceMessage = null;
-                    // if we're doing wildcard matching, look up the current version of sipCommand to see if it's got
+                    // if we're doing wildcard matching, look up the current version of prefixCommand to see if it's got
                     // a registered command parser; if it does, apply the command parser to the incoming command
                     lock (parsers)
                     {
-                        if (parsers.ContainsKey(sipCommand))
+                        if (parsers.ContainsKey(prefixCommand))
                         {
                             // For example, "Zclh TransmitComplete 5" is tried as itself, then
                             // "Zclh TransmitComplete", then "Zclh"; each level with a parser can
                             // store its own message.
-                            deviceMessage = parsers[sipCommand](timeReceived, receivedCommand);
+                            deviceMessage = parsers[prefixCommand](timeReceived, receivedCommand);
                         }
                     }
 
@@ -259,25 +259,25 @@ namespace ZigbeeIoLib.DongleCommandHandler
                     // be stored as a message 
                     if (deviceMessage != null)
                     {
-                        // The prefix is copied because sipCommand keeps being shortened after this
+                        // The prefix is copied because prefixCommand keeps being shortened after this
                         // pass.
-                        parserMatches.Add(new KeyValuePair<Command, DeviceMessage>(MakeCopyOfCommand(sipCommand),
+                        parserMatches.Add(new KeyValuePair<Command, DeviceMessage>(MakeCopyOfCommand(prefixCommand),
                             deviceMessage));
                     }
 
-                    // if the sipCommand is associated with a command receiver...
-                    if (this.subscribers.ContainsKey(sipCommand))
+                    // if the prefixCommand is associated with a command receiver...
+                    if (this.subscribers.ContainsKey(prefixCommand))
                     {
                         if (deviceMessage != null)
                         {
                             // if we received a device message and the last successful parser append the subscriber callback result
                             subscriberMatches.Add(new KeyValuePair<DeviceMessageReceivedDelegate, DeviceMessage>(
-                                this.subscribers[sipCommand], deviceMessage));
+                                this.subscribers[prefixCommand], deviceMessage));
                         }
                         else
                         {
                             // there was no default message parsed, but we should look for a registered parser.
-                            DeviceMessageCommandParser parser = FindRegistration(sipCommand);
+                            DeviceMessageCommandParser parser = FindRegistration(prefixCommand);
                             if (parser != null)
                             {
                                 deviceMessage = parser(timeReceived, receivedCommand);
@@ -286,19 +286,19 @@ namespace ZigbeeIoLib.DongleCommandHandler
                                 if (deviceMessage != null)
                                 {
                                     subscriberMatches.Add(new KeyValuePair<DeviceMessageReceivedDelegate, DeviceMessage>(
-                                        this.subscribers[sipCommand], deviceMessage));
+                                        this.subscribers[prefixCommand], deviceMessage));
                                 }
                             }
                         }
                     }
                     // Stops once the bare component and function have been tried.
-                    if (sipCommand.Arguments.Count == 0)
+                    if (prefixCommand.Arguments.Count == 0)
                     {
                         break;
                     }
 
                     // Strip the last argument from the subset of commands.
-                    sipCommand.Arguments.RemoveAt(sipCommand.Arguments.Count - 1);
+                    prefixCommand.Arguments.RemoveAt(prefixCommand.Arguments.Count - 1);
                 }
             }
 

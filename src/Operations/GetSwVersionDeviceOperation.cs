@@ -107,10 +107,10 @@ namespace ZigbeeIoLib.Operations
 
             if (e.Errorcode == Error.ERR_OK)
             {
-                networkAddressTargetEndpoint = e.NetworkAddressRemoteDevice;
+                deviceNetworkAddress = e.NetworkAddressRemoteDevice;
                 // Asks the node itself which endpoint serves the Basic cluster under profile
                 // 0xC05F.
-                this.MatchDescReq(Address.Short(networkAddressTargetEndpoint), networkAddressTargetEndpoint, ProfileidClsnpro, (ushort)ZclClusterId.Basic);
+                this.MatchDescReq(Address.Short(deviceNetworkAddress), deviceNetworkAddress, ProfileidClsnpro, (ushort)ZclClusterId.Basic);
                 state = State.FindEndpoint;
             }
             else
@@ -127,7 +127,7 @@ namespace ZigbeeIoLib.Operations
                 // operation.
                 if ((e.Errorcode == Error.ERR_OK) && (e.MatchList.Count >= 1))
                 {
-                    targetBasicAreaEndpoint = e.MatchList[0];
+                    targetBasicEndpoint = e.MatchList[0];
                     GetSwVersion();
                     // One retry is allowed if the read times out; it is armed only after the first
                     // read is sent.
@@ -227,7 +227,7 @@ namespace ZigbeeIoLib.Operations
             sequenceNumber = ConnectionHandle.Dongle.Zcl.GetNextSequenceNumber();
             ZclCommand zclCommand = new ZigBee.Zcl.Foundation.ReadAttributes(sequenceNumber, new SoftwareVersionAttribute());
 
-            SendZclCommand(Address.Short(networkAddressTargetEndpoint, targetBasicAreaEndpoint), zclCommand);
+            SendZclCommand(Address.Short(deviceNetworkAddress, targetBasicEndpoint), zclCommand);
             Timer.Start(this.HandleZclTimeout, ZclTimeout);
         }
 
@@ -259,8 +259,8 @@ namespace ZigbeeIoLib.Operations
         EventHandler<StringEventArgs> getSwVersionCallback;
         State state = State.Idle;
         byte sequenceNumber = 0;
-        ushort networkAddressTargetEndpoint = 0;
-        byte targetBasicAreaEndpoint = 0;
+        ushort deviceNetworkAddress = 0;
+        byte targetBasicEndpoint = 0;
         string swVersion;
         Error error = Error.ERR_FAILED;
         bool retry = false;

@@ -7,18 +7,18 @@ namespace ZigbeeIoLib.Operations
 {
     internal class GetVersionNumberOperation : Operation
     {
-        private EventHandler<StringEventArgs> versionNumber;
+        private EventHandler<StringEventArgs> versionNumberCallback;
         private ConnectionHandle connectionHandle;
         private StringEventArgs args;
 
         public GetVersionNumberOperation(IActionRunner actionRunner, IConnectionController connectionController, EventHandler<StringEventArgs> callback) : base(actionRunner, connectionController)
         {
-            this.versionNumber = callback;
+            this.versionNumberCallback = callback;
         }
 
         protected override void OnStart()
         {
-            // Network index 0 is requested; the handle is held until OnCleanup releases it.
+            // The handle for extended PAN id 0 is requested; the handle is held until OnCleanup releases it.
             this.connectionHandle = this.ConnectionController.GetConnectionHandleNetwork(0);
             this.connectionHandle.Dongle.Upload.GetVersionNumber(ActionRunner.EventActionDelegate<StringEventArgs>(GetVersionNumberCallback));
         }
@@ -29,8 +29,8 @@ namespace ZigbeeIoLib.Operations
             this.connectionHandle = null;
             // The caller is notified only in cleanup, after the handle is released. The args are
             // null if cleanup runs before any reply has been stored.
-            this.versionNumber(this, args);
-            this.versionNumber = null;
+            this.versionNumberCallback(this, args);
+            this.versionNumberCallback = null;
         }
 
         protected override void OnInterrupt ()
@@ -41,7 +41,7 @@ namespace ZigbeeIoLib.Operations
         {
 	       // The reply is saved and the operation completed only while a callback is still held,
 	       // so a late reply after cleanup is ignored.
-	       if (this.versionNumber != null)
+	       if (this.versionNumberCallback != null)
 	       {
                 this.args = new StringEventArgs(e.str, e.err);
                 OnOperationEvent(OperationEventArgs.OperationCompleted);

@@ -232,7 +232,7 @@ namespace ZigbeeIoLib.Operations
             // only matches the latest request.
             sequenceNumber = ConnectionHandle.Dongle.Zcl.GetNextSequenceNumber();
 
-            ZigBee.Zcl.ZclCommand WriteAttributes = new WriteAttributes(sequenceNumber,
+            ZigBee.Zcl.ZclCommand writeAttributes = new WriteAttributes(sequenceNumber,
                 new ZclAttribute[] 
                 {      
                     new ControlAreaIdAttribute(controlAreaProfile.ControlAreaGroupId),
@@ -242,7 +242,7 @@ namespace ZigbeeIoLib.Operations
 
             SendZclCommand(
                ZigBee.Address.Short(deviceNetworkAddress, commissioningEndpoint),
-               WriteAttributes);
+               writeAttributes);
 
             // Started after sending; ConcludeOperation stops it.
             Timer.Start(HandleZclTimeout, ZclTimeout);

@@ -116,8 +116,8 @@ namespace ZigbeeIoLib.Operations
 
         private void SendWakeUpCommand()
         {
-            var zclTerminateConnection = new WakeUp(ZclDisableDefaultResponse.OnlyOnError, ConnectionHandle.Dongle.Zcl.GetNextSequenceNumber());
-            ConnectionHandle.Dongle.Zcl.SendZclCommand(Address.Broadcast(), ZclEndpointUserControlMultione, zclTerminateConnection,ActionRunner.EventActionDelegate<ZclResultCallbackEventArgs>(WakeUpCallback));
+            var wakeUp = new WakeUp(ZclDisableDefaultResponse.OnlyOnError, ConnectionHandle.Dongle.Zcl.GetNextSequenceNumber());
+            ConnectionHandle.Dongle.Zcl.SendZclCommand(Address.Broadcast(), ZclEndpointUserControlMultione, wakeUp,ActionRunner.EventActionDelegate<ZclResultCallbackEventArgs>(WakeUpCallback));
         }
 
         private void WakeUpCallback(object sender, ZclResultCallbackEventArgs e)

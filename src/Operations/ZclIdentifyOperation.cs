@@ -77,12 +77,12 @@ namespace ZigbeeIoLib.Operations
         protected override void OnCleanup()
         {
             state = State.Idle;
-            var failure = operationEventType == OperationEventType.OperationCompleted
+            var result = operationEventType == OperationEventType.OperationCompleted
                 ? new ResultEventArgs(Error.ERR_OK)
                 : new ResultEventArgs(Error.ERR_FAILED);
             // Fires exactly once per run; the outcome comes from the event type recorded in
             // ConcludeOperation.
-            identifiedCallback(this, failure);
+            identifiedCallback(this, result);
             identifiedCallback = null;
             
             base.OnCleanup();
