@@ -24,7 +24,7 @@ namespace ZigbeeIoLib.ConnectionController
             // released here.
             if (connectionHandle == null || connectionHandle.Node.ExtendedPanId != extendedPanId)
             {
-                // The node is modelled as a router with short address 0 on the requested network.
+                // The node is modelled as a router with IEEE address 0 on the requested network.
                 connectionHandle =
                     new ConnectionHandle(new ZigBeeNode(0, extendedPanId, ZigBeeNode.DeviceType.DEVICETYPE_ROUTER), dongleInterface);
             }

@@ -26,7 +26,7 @@ namespace ZigbeeIoLib.DongleCommandHandler
         void UnSubscribe(Command type, DeviceMessageReceivedDelegate callback);
 
         /// <summary>
-        /// The return value reports whether the request was sent.
+        /// True when the request could not be sent or no acknowledgement was accepted in time.
         /// </summary>
         bool SendRequest(Command command, int timeout);
     }
